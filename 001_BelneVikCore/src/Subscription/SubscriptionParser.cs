@@ -97,7 +97,7 @@ public static class SubscriptionParser
             UpdateIntervalHours: meta.UpdateIntervalHours,
             SupportUrl: meta.SupportUrl,
             WebPageUrl: meta.WebPageUrl,
-            ExpireAt: meta.ExpireAt,
+            ExpireAtEpochSeconds: meta.ExpireAt,
             UsedBytes: meta.UsedBytes,
             TotalBytes: meta.TotalBytes);
 

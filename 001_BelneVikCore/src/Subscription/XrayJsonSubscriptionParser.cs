@@ -164,7 +164,7 @@ public static class XrayJsonSubscriptionParser
         return new VmessProfile(
             GetString(v.User, "id") ?? "", v.Host, v.Port, stream,
             AlterId: GetInt(v.User, "alterId") ?? 0,
-            Security: GetString(v.User, "security") is { Length: > 0 } sec ? sec : "auto",
+            Cipher: GetString(v.User, "security") is { Length: > 0 } sec ? sec : "auto",
             Tag: tag);
     }
 
@@ -298,7 +298,7 @@ public static class XrayJsonSubscriptionParser
                 alpn,
                 GetBool(ts, "allowInsecure"),
                 GetString(ts, "echConfigList") is { Length: > 0 } ech ? ech : null,
-                PinnedPeerCertSha256: CertPin.ParseList(GetString(ts, "pinnedPeerCertSha256"), onInvalid: null),
+                PinnedCertSha256: CertPin.ParseList(GetString(ts, "pinnedPeerCertSha256"), onInvalid: null),
                 VerifyPeerCertByName: GetString(ts, "verifyPeerCertByName")?.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
         }
 

@@ -119,3 +119,11 @@ public sealed record DownloadProgress(
         }
     }
 }
+
+/// <summary>Итог скачивания наборов правил.</summary>
+public abstract record DownloadResult
+{
+    public sealed record Ok(long GeoIpBytes, long GeoSiteBytes, DateTime CompletedUtc) : DownloadResult;
+    public sealed record Cancelled : DownloadResult;
+    public sealed record Failed(string Message) : DownloadResult;
+}

@@ -37,7 +37,7 @@ internal static class StreamSettingsFromQuery
             }
 
             reality = new RealitySettings(
-                Sni: ShareUrlQuery.GetOrNull(query, "sni") ?? sniFallback,
+                ServerName: ShareUrlQuery.GetOrNull(query, "sni") ?? sniFallback,
                 Fingerprint: ShareUrlQuery.Get(query, "fp"),
                 PublicKey: pbk,
                 ShortId: ShareUrlQuery.Get(query, "sid"),
@@ -64,12 +64,12 @@ internal static class StreamSettingsFromQuery
             var verifyPeerCertByName = ShareUrlQuery.GetOrNull(query, "verifyPeerCertByName")
                 ?? ShareUrlQuery.GetOrNull(query, "vcn");
             tls = new TlsSettings(
-                Sni: sni,
+                ServerName: sni,
                 Fingerprint: fp,
                 Alpn: alpn,
                 AllowInsecure: allowInsecure,
                 EchConfigList: echConfigList,
-                PinnedPeerCertSha256: pinnedPeerCertSha256,
+                PinnedCertSha256: pinnedPeerCertSha256,
                 VerifyPeerCertByName: verifyPeerCertByName?.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
         }
 
@@ -91,7 +91,7 @@ internal static class StreamSettingsFromQuery
                     Host: ShareUrlQuery.GetOrNull(query, "host"),
                     Path: ShareUrlQuery.GetOrNull(query, "path") ?? "/",
                     Mode: ShareUrlQuery.GetOrNull(query, "mode") ?? "auto",
-                    Extra: ShareUrlQuery.GetOrNull(query, "extra"));
+                    ExtraJson: ShareUrlQuery.GetOrNull(query, "extra"));
                 break;
             case Transport.Ws:
                 // An explicit host= overrides any host carried in the decoded headers.
@@ -100,24 +100,24 @@ internal static class StreamSettingsFromQuery
                     Host: ShareUrlQuery.GetOrNull(query, "host") ?? decoded.Host,
                     Path: ShareUrlQuery.GetOrNull(query, "path") ?? "/",
                     Headers: decoded.Headers,
-                    HeartbeatPeriod: ParseInt(ShareUrlQuery.GetOrNull(query, "heartbeatPeriod")));
+                    HeartbeatPeriodSeconds: ParseInt(ShareUrlQuery.GetOrNull(query, "heartbeatPeriod")));
                 break;
             case Transport.HttpUpgrade:
                 // httpupgrade uses the same host/path query keys as ws, without headers or
-                // heartbeatPeriod; stored as a WsSettings with Headers null / HeartbeatPeriod 0.
+                // heartbeatPeriod; stored as a WsSettings with Headers null / HeartbeatPeriodSeconds 0.
                 httpUpgrade = new WsSettings(
                     Host: ShareUrlQuery.GetOrNull(query, "host"),
                     Path: ShareUrlQuery.GetOrNull(query, "path") ?? "/",
                     Headers: null,
-                    HeartbeatPeriod: 0);
+                    HeartbeatPeriodSeconds: 0);
                 break;
             case Transport.Kcp:
-                // kcp= is carried verbatim as RawOverride next to seed and headerType; nothing
+                // kcp= is carried verbatim as Json next to seed and headerType; nothing
                 // here merges them.
                 kcp = new KcpSettings(
                     Seed: ShareUrlQuery.GetOrNull(query, "seed"),
                     HeaderType: ShareUrlQuery.GetOrNull(query, "headerType"),
-                    RawOverride: ShareUrlQuery.GetOrNull(query, "kcp"));
+                    Json: ShareUrlQuery.GetOrNull(query, "kcp"));
                 break;
             case Transport.Grpc:
                 // mode must be exactly "multi", case-sensitive; "Multi" or absent gives MultiMode
@@ -140,8 +140,8 @@ internal static class StreamSettingsFromQuery
                     Authority: authority,
                     InitialWindowsSize: initialWindowsSize,
                     UserAgent: userAgent,
-                    IdleTimeout: idleTimeout,
-                    HealthCheckTimeout: healthCheckTimeout,
+                    IdleTimeoutSeconds: idleTimeout,
+                    HealthCheckTimeoutSeconds: healthCheckTimeout,
                     PermitWithoutStream: permitWithoutStream);
                 break;
         }

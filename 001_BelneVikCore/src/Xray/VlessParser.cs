@@ -4,38 +4,6 @@ using BelneVik.Core.Subscription;
 namespace BelneVik.Core.Xray;
 
 /// <summary>
-/// <see cref="IProxyProfile"/> for a xray (v2ray-family) vless node parsed from a <c>vless://</c>
-/// share URL (see <see cref="VlessParser"/>). Carries a structured <see cref="StreamSettings"/>
-/// (transport + TLS/Reality), unlike <see cref="GenericProfile"/>, whose flat bucket model has no
-/// room for a nested transport.
-/// </summary>
-public sealed record VlessProfile(
-    string Uuid,
-    string Address,
-    int Port,
-    StreamSettings StreamSettings,
-    string? Encryption = null,
-    string? Flow = null,
-    string? Tag = null,
-    string? Description = null,
-    string? OriginalUri = null) : IProxyProfile
-{
-    /// <summary>
-    /// Only uuid, address and port go into the key. Links that differ only in tag, description,
-    /// flow or stream settings share a key.
-    /// </summary>
-    public string StableKey => $"vless{StableHash.Of(Uuid)}@{Address}:{Port}";
-
-    public string ProtocolDisplayName => "VLESS";
-
-    /// <summary>
-    /// xray transport token (<c>tcp</c>, <c>ws</c>, <c>xhttp</c>, ...) of the profile's stream
-    /// settings, in its canonical spelling.
-    /// </summary>
-    public string? TransportRaw => global::BelneVik.Core.Xray.TransportParser.ToRaw(StreamSettings.Network);
-}
-
-/// <summary>
 /// Parser for <c>vless://</c> share URLs. An absent or empty <c>type</c> defaults to tcp and an
 /// absent or empty <c>security</c> to none. The fragment carries the remark (optionally
 /// base64-prefixed); a <c>?</c> inside the fragment starts an embedded query whose
@@ -166,7 +134,7 @@ public static class VlessParser
             // Absent Reality keys stay "" through GetOrEmpty. Unlike trojan, sni does not fall
             // back to the host.
             reality = new RealitySettings(
-                Sni: GetOrEmpty(query, "sni", ""),
+                ServerName: GetOrEmpty(query, "sni", ""),
                 Fingerprint: GetOrEmpty(query, "fp", ""),
                 PublicKey: pbk,
                 ShortId: GetOrEmpty(query, "sid", ""),
@@ -196,12 +164,12 @@ public static class VlessParser
             var verifyPeerCertByName = ShareUrlQuery.GetOrNull(query, "verifyPeerCertByName")
                 ?? ShareUrlQuery.GetOrNull(query, "vcn");
             tls = new TlsSettings(
-                Sni: sniRaw,
+                ServerName: sniRaw,
                 Fingerprint: fingerprint,
                 Alpn: alpn.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
                 AllowInsecure: allowInsecure == "1",
                 EchConfigList: echConfigList,
-                PinnedPeerCertSha256: pinnedPeerCertSha256,
+                PinnedCertSha256: pinnedPeerCertSha256,
                 VerifyPeerCertByName: verifyPeerCertByName?.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
         }
 
@@ -221,7 +189,7 @@ public static class VlessParser
                 Host: xhttpHost,
                 Path: GetOrDefault(query, "path", "/"),
                 Mode: GetOrDefault(query, "mode", "auto"),
-                Extra: extra);
+                ExtraJson: extra);
         }
 
         WsSettings? ws = null;
@@ -237,7 +205,7 @@ public static class VlessParser
                 Host: hostKey,
                 Path: GetOrDefault(query, "path", "/"),
                 Headers: coded.Headers,
-                HeartbeatPeriod: StreamSettingsFromQuery.ParseInt(ShareUrlQuery.GetOrNull(query, "heartbeatPeriod")));
+                HeartbeatPeriodSeconds: StreamSettingsFromQuery.ParseInt(ShareUrlQuery.GetOrNull(query, "heartbeatPeriod")));
         }
 
         GrpcSettings? grpc = null;
@@ -261,8 +229,8 @@ public static class VlessParser
                 Authority: authority,
                 InitialWindowsSize: initialWindowsSize,
                 UserAgent: userAgent,
-                IdleTimeout: idleTimeout,
-                HealthCheckTimeout: healthCheckTimeout,
+                IdleTimeoutSeconds: idleTimeout,
+                HealthCheckTimeoutSeconds: healthCheckTimeout,
                 PermitWithoutStream: permitWithoutStream);
         }
 
@@ -275,7 +243,7 @@ public static class VlessParser
                 Host: ShareUrlQuery.GetOrNull(query, "host"),
                 Path: GetOrDefault(query, "path", "/"),
                 Headers: null,
-                HeartbeatPeriod: 0);
+                HeartbeatPeriodSeconds: 0);
         }
 
         KcpSettings? kcp = null;
@@ -284,7 +252,7 @@ public static class VlessParser
             kcp = new KcpSettings(
                 Seed: ShareUrlQuery.GetOrNull(query, "seed"),
                 HeaderType: ShareUrlQuery.GetOrNull(query, "headerType"),
-                RawOverride: ShareUrlQuery.GetOrNull(query, "kcp"));
+                Json: ShareUrlQuery.GetOrNull(query, "kcp"));
         }
 
         var sockoptSettings = StreamSettingsFromQuery.BuildSockopt(

@@ -18,9 +18,9 @@ public sealed record VlessProfile(
     StreamSettings StreamSettings,
     string Encryption = "none",
     string Flow = "",
-    string Tag = null,
-    string Description = null,
-    string OriginalUri = null) : IProxyProfile
+    string? Tag = null,
+    string? Description = null,
+    string? OriginalUri = null) : IProxyProfile
 {
 #pragma warning disable CS1591 // auto-generated record members carry no ad-hoc-module documentation wording
     /// <summary>Logical endpoint identity (uuid@address:port) for dedup and selection.</summary>
