@@ -5,6 +5,11 @@ public static class IpcConstants
     public const string PipeName = "BelneVikVpn";
 
     /// <summary>
+    /// Name of the installed Windows service: the service registers under it, the app controls it.
+    /// </summary>
+    public const string ServiceName = "BelneVikService";
+
+    /// <summary>
     /// Wire protocol version of the pipe contract, advertised in the ping response.
     /// </summary>
     public const int ProtocolVersion = 1;

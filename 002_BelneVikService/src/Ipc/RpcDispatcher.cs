@@ -3,7 +3,7 @@ using System.Text.Json;
 using BelneVik.Core.Device;
 using BelneVik.Core.Diag;
 using BelneVik.Ipc.Protocol;
-using BelneVik.Ipc.Protocol.Payloads;
+using static BelneVik.Ipc.Protocol.Payloads;
 using BelneVik.Service.Vpn;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;

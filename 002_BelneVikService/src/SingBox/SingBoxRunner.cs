@@ -72,7 +72,7 @@ internal sealed class SingBoxRunner : IAsyncDisposable
             routingMode, hasGeoIp, hasGeositeExt,
             splitBypassDomains, splitBypassIps, splitBypassApps,
             routingInXray, xrayExePath,
-            onSkippedDomain: n => _log.LogWarning("  · ваши сайты: {Note}", n));
+            onNote: n => _log.LogWarning("  · ваши сайты: {Note}", n));
         // Kept so the startup error message can point at the file and DisposeAsync can delete it.
         _configPath = RuntimeConfigFile.Write("sing-box-config", config);
         _log.LogInformation("sing-box config written to {Path} ({Bytes} bytes)", _configPath, config.Length);

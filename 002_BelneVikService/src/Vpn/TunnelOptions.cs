@@ -8,7 +8,7 @@ using BelneVik.Core.Vpn;
 internal sealed record TunnelOptions(
     bool LanBypass = false,
     string? DnsEndpoint = null,
-    RoutingMode RoutingMode = RoutingMode.Full,
+    RoutingMode RoutingMode = RoutingMode.AllVpn,
     IReadOnlyList<string>? SplitBypassDomains = null,
     IReadOnlyList<string>? SplitBypassIps = null,
     IReadOnlyList<string>? SplitBypassApps = null,

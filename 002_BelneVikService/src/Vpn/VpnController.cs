@@ -151,7 +151,8 @@ internal sealed class VpnController : IAsyncDisposable
             // Tear down the old tunnel but leave the kill switch in place (we
             // want traffic to keep being blocked during the reconnect window).
             await InternalDisconnectAsync(VpnState.Connecting, ct).ConfigureAwait(false);
-            await InternalStartRuntimeAsync(newVlessUri, ct).ConfigureAwait(false);
+            // A failed start ends in Error, as a failed connect does.
+            await InternalConnectAsync(newVlessUri, ct).ConfigureAwait(false);
         }
         finally { _gate.Release(); }
     }
@@ -219,6 +220,8 @@ internal sealed class VpnController : IAsyncDisposable
             Ms(startedAtUtc), opts.RoutingMode, dnsLabel, opts.KillSwitch, opts.LanBypass,
             opts.SplitBypassDomains?.Count ?? 0, opts.SplitBypassIps?.Count ?? 0, opts.SplitBypassApps?.Count ?? 0);
 
+        // A connect while Connected replaces the running tunnel: the old runtime stops first.
+        await SafeStopRuntimeAsync().ConfigureAwait(false);
         var runtime = new ProxyRuntime(_loggerFactory);
         runtime.UnexpectedExit += OnUnexpectedExit;
         // _runtime is assigned before StartAsync so that SafeStopRuntimeAsync can reap it if a
@@ -252,7 +255,7 @@ internal sealed class VpnController : IAsyncDisposable
             try
             {
                 var permits = BuildKillSwitchPermits();
-                _killSwitch.Apply(permits, ownerSid: "BelneVik");
+                _killSwitch.Apply(permits, tunAdapterAlias: "BelneVik");
                 _log.LogInformation("  ✓ kill switch engaged (permits: {N})", permits.Count);
             }
             catch (Exception ex)
@@ -322,7 +325,7 @@ internal sealed class VpnController : IAsyncDisposable
         try
         {
             var permits = BuildKillSwitchPermits();
-            _killSwitch.Apply(permits, ownerSid: null);
+            _killSwitch.Apply(permits, tunAdapterAlias: null);
             _log.LogInformation("Lockdown active — internet blocked until VPN connects (permits: {N}).", permits.Count);
         }
         catch (Exception ex)
@@ -395,7 +398,7 @@ internal sealed class VpnController : IAsyncDisposable
                     {
                         try
                         {
-                            _killSwitch.Apply(BuildKillSwitchPermits(), ownerSid: "BelneVik");
+                            _killSwitch.Apply(BuildKillSwitchPermits(), tunAdapterAlias: "BelneVik");
                         }
                         catch (Exception ex) { _log.LogError(ex, "Lockdown full-engage (connected) failed."); }
                     }

@@ -60,7 +60,7 @@ internal sealed class KillSwitch : IDisposable
     /// apply.
     /// </para>
     /// </summary>
-    public void Apply(IReadOnlyCollection<string> proxyExePaths, string tunAdapterAlias)
+    public void Apply(IReadOnlyCollection<string> proxyExePaths, string? tunAdapterAlias)
     {
         lock (_gate)
         {

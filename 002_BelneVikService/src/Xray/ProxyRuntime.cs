@@ -246,8 +246,8 @@ internal sealed class ProxyRuntime : IAsyncDisposable
     /// </summary>
     private static SubscriptionXrayConfig BuildTemplate(IProxyProfile profile, TunnelOptions opts, SocksInbound inbound) =>
         SubscriptionXrayConfigBuilder.Build(profile, opts.XrayTemplateJson, opts.HappRoutingJson, inbound,
-            probe: GeoDatIndex.ProbeFor(GeoAssets.EnsureDir()), dnsEndpoint: opts.DnsEndpoint,
-            mode: opts.RoutingMode, splitDomains: opts.SplitBypassDomains, splitIps: opts.SplitBypassIps);
+            geoHas: GeoDatIndex.ProbeFor(GeoAssets.EnsureDir()), fallbackDnsEndpoint: opts.DnsEndpoint,
+            fallbackRoutingMode: opts.RoutingMode, userBypassDomains: opts.SplitBypassDomains, userBypassIps: opts.SplitBypassIps);
 
     /// <summary>
     /// Decides whether the subscription template can drive this connection. False (⇒ generated
@@ -371,7 +371,7 @@ internal sealed class ProxyRuntime : IAsyncDisposable
         {
             // Without xray, only the sing-box exit is watched.
             var exited = xrayExit is null
-                ? singBoxExit
+                ? await Task.WhenAny(singBoxExit).ConfigureAwait(false)
                 : await Task.WhenAny(singBoxExit, xrayExit).ConfigureAwait(false);
             // Stops and failed starts also end the children and complete these tasks. The owner's
             // StopAsync sets _stopping first, so only an exit nobody asked for gets past this

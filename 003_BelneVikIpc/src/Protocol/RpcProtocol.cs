@@ -39,6 +39,9 @@ public sealed class RpcMessage
 
     [JsonIgnore]
     public bool IsNotification => Method is not null && Id is null;
+
+    [JsonIgnore]
+    public bool IsRequest => Method is not null && Id is not null;
 }
 
 public sealed class RpcError

@@ -20,7 +20,7 @@ using BelneVik.Core.Subscription;
 using BelneVik.Core.Xray;
 using BelneVik.Core.Vpn;
 using BelneVik.Ipc.Protocol;
-using BelneVik.Ipc.Protocol.Payloads;
+using static BelneVik.Ipc.Protocol.Payloads;
 
 namespace BelneVik.App.ViewModels;
 

@@ -22,7 +22,7 @@ using BelneVik.Core.Diag;
 using BelneVik.Core.Vpn;
 using BelneVik.Core.Xray;
 using BelneVik.Ipc.Protocol;
-using BelneVik.Ipc.Protocol.Payloads;
+using static BelneVik.Ipc.Protocol.Payloads;
 
 namespace BelneVik.App.ViewModels
 {

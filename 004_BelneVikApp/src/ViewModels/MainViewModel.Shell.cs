@@ -12,7 +12,7 @@ using BelneVik.App.Settings;
 using BelneVik.App.Theme;
 using BelneVik.Core.Diag;
 using BelneVik.Core.Vpn;
-using BelneVik.Ipc.Protocol.Payloads;
+using static BelneVik.Ipc.Protocol.Payloads;
 using Microsoft.Win32;
 
 namespace BelneVik.App.ViewModels;

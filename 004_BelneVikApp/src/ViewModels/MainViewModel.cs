@@ -16,7 +16,7 @@ using BelneVik.Core.Servers;
 using BelneVik.Core.Subscription;
 using BelneVik.Core.Updater;
 using BelneVik.Core.Vpn;
-using BelneVik.Ipc.Protocol.Payloads;
+using static BelneVik.Ipc.Protocol.Payloads;
 
 namespace BelneVik.App.ViewModels
 {
