@@ -91,8 +91,9 @@ public static class Payloads
         public string? HappRouting { get; init; }
     }
 
-    public sealed class EmptyRequest
+    public sealed class EmptyParams
     {
+        public static readonly EmptyParams Instance = new();
     }
 
     public sealed class EmptyResponse

@@ -35,6 +35,63 @@ public sealed partial class MainViewModel : ObservableObject
     // -----------------------------------------------------------------------
 
     /// <summary>
+    /// Brings the service link up from scratch: closes a stale pipe, optionally has Windows restart
+    /// the service with administrator rights, connects (starting the service when needed) and
+    /// handshakes. Every failure ends here as an unavailable service with a message; nothing is
+    /// thrown to the watchdog, recovery or command that called it.
+    /// </summary>
+    private async Task ConnectToServiceAsync(bool elevate)
+    {
+        IsBusy = true;
+        IsServiceConnected = false;
+        try
+        {
+            await _client.CloseAsync();
+            if (elevate)
+            {
+                StatusLine = "Перезапуск службы…";
+                var name = BelneVik.Ipc.IpcConstants.ServiceName;
+                // "runas" shows the UAC prompt; a refused prompt throws and lands in the catch below.
+                using var restart = Process.Start(new ProcessStartInfo("cmd.exe", $"/c net stop {name} & net start {name}")
+                {
+                    UseShellExecute = true,
+                    Verb = "runas",
+                    WindowStyle = ProcessWindowStyle.Hidden,
+                });
+                if (restart is not null) await restart.WaitForExitAsync();
+            }
+
+            StatusLine = "Подключение к службе…";
+            await EnsurePipeConnectedAsync();
+            if (!await HandshakeAsync())
+            {
+                // HandshakeAsync has set StatusLine and LastError for the version mismatch.
+                IsServiceUnavailable = true;
+                await _client.CloseAsync();
+                return;
+            }
+
+            IsServiceConnected = true;
+            IsServiceUnavailable = false;
+            StatusLine = "Служба подключена.";
+            LastError = string.Empty;
+            _watchdogPingFailures = 0;
+            FileLog.Write("app", "INFO", $"service link up (protocol v{ServiceProtocolVersion}).");
+        }
+        catch (Exception ex)
+        {
+            IsServiceUnavailable = true;
+            StatusLine = "Служба недоступна.";
+            LastError = "Не удалось связаться со службой VPN. Нажмите «Повторить» или перезапустите службу.";
+            FileLog.Exception("app", "ConnectToService", ex);
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
+    /// <summary>
     /// Makes sure the pipe is connected, starting the service (or restarting
     /// it when it runs but does not answer) after a failed first attempt.
     /// Returns true only when a start/restart was needed to get the link up.

@@ -118,7 +118,7 @@ public sealed partial class MainViewModel : ObservableObject
             _fingerprint, null, null, null,
             log: m => FileLog.Write("subs", "INFO", m));
 
-        SaveTokenCommand = new AsyncRelayCommand(SaveTokenAsync);
+        SaveTokenCommand = new AsyncRelayCommand(SetAuthTokenFromInputAsync);
         SignOutCommand = new AsyncRelayCommand(SignOut);
         RefreshSubscriptionCommand = new AsyncRelayCommand(RefreshSubscriptionAsync);
         ImportUrlCommand = new AsyncRelayCommand(ImportUrlAsync);
@@ -222,7 +222,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
 
         // Otherwise treat the text as a BelneVik access token.
-        await SaveTokenAsync();
+        await SetAuthTokenFromInputAsync();
     }
 
     private async Task SignOut()

@@ -17,7 +17,7 @@ using BelneVik.App.Settings;
 using BelneVik.Core.Auth;
 using BelneVik.Core.Device;
 using BelneVik.Core.Subscription;
-using BelneVik.Core.Update;
+using BelneVik.Core.Updater;
 using BelneVik.Core.Diag;
 using BelneVik.Core.Vpn;
 using BelneVik.Core.Xray;

@@ -10,15 +10,9 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BelneVik.App.Settings;
-using BelneVik.Core.Client;
 using BelneVik.Core.Diag;
-using BelneVik.Core.Hosting;
-using BelneVik.Core.Profile;
-using BelneVik.Core.Routing;
 using BelneVik.Core.Subscription;
-using BelneVik.Core.Tunnel;
 using BelneVik.Ipc;
-using IpRouteHelper = BelneVik.Core.Routing.IpRouteHelper;
 
 using System.Windows.Threading;
 
@@ -30,7 +24,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// Removes a subscription by its source URL and, when it was the active one, switches to
     /// another stored subscription. An unknown URL does nothing, and any failure is only logged.
     /// </summary>
-    private async Task RemoveSubscriptionAsync(string sourceUrl)
+    private async Task RemoveSubscriptionAsync(string? sourceUrl)
     {
         var card = FindCard(sourceUrl);
         if (card is null) return;
@@ -84,7 +78,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// Copies the card's own SourceUrl, not the argument. Clipboard errors, such as the clipboard
     /// being held by another process, are logged and no toast is shown.
     /// </summary>
-    private void CopySubscriptionLink(string sourceUrl)
+    private void CopySubscriptionLink(string? sourceUrl)
     {
         var card = FindCard(sourceUrl);
         if (card is null) return;
@@ -261,7 +255,7 @@ public sealed partial class MainViewModel : ObservableObject
             using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
             // ResponseHeadersRead lets the content type be checked before the body is downloaded.
             // The body is then streamed to disk, not buffered in memory.
-            using var resp = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
+            using var resp = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
             resp.EnsureSuccessStatusCode();
             // Reject captive-portal / stray HTML answers before trusting the bytes.
             var mediaType = resp.Content.Headers.ContentType?.MediaType ?? string.Empty;
@@ -278,10 +272,10 @@ public sealed partial class MainViewModel : ObservableObject
                 return;
             }
             // The using block closes the file before the size check and the hash reopen it.
-            using (var src = await resp.Content.ReadAsStreamAsync().ConfigureAwait(false))
+            using (var src = await resp.Content.ReadAsStreamAsync())
             using (var dst = File.Create(tempPath))
             {
-                await src.CopyToAsync(dst).ConfigureAwait(false);
+                await src.CopyToAsync(dst);
             }
 
             // Size sanity check — anything under 256 KB is not a real installer.
@@ -328,11 +322,11 @@ public sealed partial class MainViewModel : ObservableObject
             ShowToast("Устанавливаем обновление…", "info");
 
             FileLog.Write("app", "INFO", "stopping service before update…");
-            await RequestServiceShutdownAsync().ConfigureAwait(false);
+            await RequestServiceShutdownAsync();
 
             // Wait until the service is confirmed stopped (max 10 s).
             var stopped = await BelneVik.App.Services.ServiceControl.WaitForStoppedAsync(
-                TimeSpan.FromSeconds(10)).ConfigureAwait(false);
+                TimeSpan.FromSeconds(10));
             // Installation continues whether or not the stop was confirmed.
             FileLog.Write("app", "INFO", stopped
                 ? "service confirmed stopped — proceeding to install."

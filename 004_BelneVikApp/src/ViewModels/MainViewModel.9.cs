@@ -7,14 +7,11 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BelneVik.App.Services;
 using BelneVik.Core;
-using BelneVik.Core.Api;
 using BelneVik.Core.Diag;
 using BelneVik.Core.Geo;
 using BelneVik.Core.Ping;
-using BelneVik.Core.Routing;
 using BelneVik.Core.Subscription;
 using BelneVik.Core.Vpn;
-using BelneVik.Core.Vpn.Tun;
 using BelneVik.Core.Xray;
 using WpfApplication = System.Windows.Application;
 

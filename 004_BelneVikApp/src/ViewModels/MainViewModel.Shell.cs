@@ -194,12 +194,12 @@ public sealed partial class MainViewModel : ObservableObject
 
         // Array order is the order shown in the picker. IsSelected reads SelectedDnsMode, so this
         // must run after the settings restore above.
-        foreach (var mode in new[] { DnsMode.System, DnsMode.Cloudflare, DnsMode.DohCloudflare,
-                                      DnsMode.DohGoogle, DnsMode.DohQuad9, DnsMode.Custom })
+        foreach (var mode in new[] { DnsMode.System, DnsMode.Cloudflare, DnsMode.Google,
+                                      DnsMode.AdGuard, DnsMode.Quad9, DnsMode.Custom })
         {
             DnsOptions.Add(new DnsOptionVm(mode) { IsSelected = mode == SelectedDnsMode });
         }
-        foreach (var mode in new[] { RoutingMode.Vpn, RoutingMode.SplitTunnel, RoutingMode.Direct })
+        foreach (var mode in new[] { RoutingMode.AllVpn, RoutingMode.BypassRu, RoutingMode.WhitelistVpn })
         {
             RoutingOptions.Add(new RoutingOptionVm(mode) { IsSelected = mode == SelectedRoutingMode });
         }

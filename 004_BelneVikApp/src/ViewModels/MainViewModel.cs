@@ -12,7 +12,6 @@ using BelneVik.Core.Diag;
 using BelneVik.Core.Device;
 using BelneVik.Core.Devices;
 using BelneVik.Core.Ping;
-using BelneVik.Core.Servers;
 using BelneVik.Core.Subscription;
 using BelneVik.Core.Updater;
 using BelneVik.Core.Vpn;

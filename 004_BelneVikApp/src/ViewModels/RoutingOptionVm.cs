@@ -14,11 +14,11 @@ public sealed partial class RoutingOptionVm : ObservableObject
         Key = RoutingModes.ToKey(mode);
         Title = RoutingModes.DisplayName(mode);
         Subtitle = RoutingModes.Subtitle(mode);
-        // Any mode other than Exclude or Require gets the infinity glyph.
+        // Any mode other than BypassRu or WhitelistVpn gets the infinity glyph.
         Glyph = mode switch
         {
-            RoutingMode.Exclude => "≠",
-            RoutingMode.Require => "✓",
+            RoutingMode.BypassRu => "≠",
+            RoutingMode.WhitelistVpn => "✓",
             _ => "∞",
         };
         RequiresGeoData = RoutingModes.RequiresGeoData(mode);
