@@ -41,7 +41,11 @@ public static class SubscriptionParser
         if (XrayJsonSubscriptionParser.LooksLikeJson(text))
         {
             var env = XrayJsonSubscriptionParser.ParseWithTemplates(text, onSkip);
-            var jsonMeta = ParseHappHeaders(headers);
+            // Header names are matched in lower case, as on the text path below.
+            var lowered = new Dictionary<string, string>();
+            foreach (var (k, v) in headers)
+                lowered[k.ToLowerInvariant()] = v;
+            var jsonMeta = ParseHappHeaders(lowered);
             return BuildSubscription(sourceUrl, env.Profiles, jsonMeta) with
             {
                 XrayTemplates = env.Templates,

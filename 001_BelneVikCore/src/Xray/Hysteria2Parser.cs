@@ -37,7 +37,7 @@ public static class Hysteria2Parser
             throw new ShareUrlParseException("hysteria2: missing auth (userInfo)");
         }
 
-        var address = parsed.Host;
+        var address = parsed.Host.Trim('[', ']'); // an IPv6 host comes bracketed
         if (string.IsNullOrEmpty(address))
         {
             throw new ShareUrlParseException("hysteria2: missing host");

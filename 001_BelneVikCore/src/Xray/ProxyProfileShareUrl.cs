@@ -45,7 +45,7 @@ public static class ProxyProfileShareUrl
 
         var sb = new StringBuilder("vless://");
         // Only the UUID is escaped; the address and port go in exactly as stored.
-        sb.Append(Enc(p.Uuid)).Append('@').Append(p.Address).Append(':').Append(p.Port);
+        sb.Append(Enc(p.Uuid)).Append('@').Append(HostPart(p.Address)).Append(':').Append(p.Port);
         sb.Append(RenderQuery(query));
         AppendFragment(sb, p.Tag);
         return sb.ToString();
@@ -71,7 +71,7 @@ public static class ProxyProfileShareUrl
         PutStreamSettings(query, p.StreamSettings);
 
         var sb = new StringBuilder("vmess://");
-        sb.Append(Enc(p.Uuid)).Append('@').Append(p.Address).Append(':').Append(p.Port);
+        sb.Append(Enc(p.Uuid)).Append('@').Append(HostPart(p.Address)).Append(':').Append(p.Port);
         sb.Append(RenderQuery(query));
         AppendFragment(sb, p.Tag);
         return sb.ToString();
@@ -84,7 +84,7 @@ public static class ProxyProfileShareUrl
         PutStreamSettings(query, p.StreamSettings);
 
         var sb = new StringBuilder("trojan://");
-        sb.Append(Enc(p.Password)).Append('@').Append(p.Address).Append(':').Append(p.Port);
+        sb.Append(Enc(p.Password)).Append('@').Append(HostPart(p.Address)).Append(':').Append(p.Port);
         sb.Append(RenderQuery(query));
         AppendFragment(sb, p.Tag);
         return sb.ToString();
@@ -92,13 +92,14 @@ public static class ProxyProfileShareUrl
 
     private static string BuildShadowsocks(ShadowsocksProfile p)
     {
-        // Userinfo is base64 of "method:password" with the '=' padding cut off and no
-        // percent-escaping. For example, "m:pa" encodes to "bTpwYQ==" and is written as "bTpwYQ".
+        // Userinfo is URL-safe base64 of "method:password" with the '=' padding cut off and no
+        // percent-escaping, so a '/' or '+' never splits the URI. For example, "m:pa" encodes to
+        // "bTpwYQ==" and is written as "bTpwYQ".
         var userInfo = Convert.ToBase64String(Encoding.UTF8.GetBytes(p.Method + ":" + p.Password))
-            .TrimEnd('=');
+            .TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
         var sb = new StringBuilder("ss://");
-        sb.Append(userInfo).Append('@').Append(p.Address).Append(':').Append(p.Port);
+        sb.Append(userInfo).Append('@').Append(HostPart(p.Address)).Append(':').Append(p.Port);
 
         if (!string.IsNullOrEmpty(p.Plugin))
         {
@@ -180,7 +181,7 @@ public static class ProxyProfileShareUrl
         }
 
         var sb = new StringBuilder("hysteria2://");
-        sb.Append(Enc(p.Auth)).Append('@').Append(p.Address).Append(':').Append(p.Port);
+        sb.Append(Enc(p.Auth)).Append('@').Append(HostPart(p.Address)).Append(':').Append(p.Port);
         // The slash is written even when the query is empty, giving "...:443/" and then any
         // fragment.
         sb.Append('/');  // Hysteria2 URIs conventionally include the slash before ?.
@@ -433,6 +434,9 @@ public static class ProxyProfileShareUrl
         // b")] renders as "?sni=a%20b".
         return "?" + string.Join("&", q.Select(kv => kv.Key + "=" + Enc(kv.Value)));
     }
+
+    /// <summary>An IPv6 address is bracketed in the link; the profile holds it bare.</summary>
+    private static string HostPart(string address) => address.Contains(':') ? $"[{address}]" : address;
 
     private static void AppendFragment(StringBuilder sb, string? tag)
     {

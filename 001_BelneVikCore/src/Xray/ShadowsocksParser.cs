@@ -54,7 +54,7 @@ public static class ShadowsocksParser
         try { uri = new Uri(withoutFragment); }
         catch (Exception ex) { throw new ShareUrlParseException($"malformed ss URI: {ex.Message}", ex); }
 
-        var host = uri.Host;
+        var host = uri.Host.Trim('[', ']'); // an IPv6 host comes bracketed
         if (string.IsNullOrEmpty(host)) throw new ShareUrlParseException("ss: missing host");
         var port = uri.Port;
         // ss has no default port, so System.Uri reports -1 when the port is absent.

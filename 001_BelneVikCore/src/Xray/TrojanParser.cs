@@ -72,7 +72,7 @@ public static class TrojanParser
         }
 
         // .NET Uri reports an absent host as empty string.
-        var address = parsed.Host;
+        var address = parsed.Host.Trim('[', ']'); // an IPv6 host comes bracketed
         if (string.IsNullOrEmpty(address))
         {
             throw new ShareUrlParseException("trojan: missing host");
