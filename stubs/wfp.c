@@ -195,14 +195,19 @@ uint32_t FwpmProviderAdd0(void *engineHandle, const FWPM_PROVIDER0 *provider, vo
     LEAVE
 }
 
-uint32_t FwpmProviderDeleteByKey0(void *engineHandle, const GUID *key)
+static uint32_t delete_by_key(void *engineHandle, enum kind kind, const GUID *key, uint32_t not_found)
 {
     ENTER(engineHandle)
-    object *o = key ? find(PROVIDER, key, 0) : NULL;
+    object *o = key ? find(kind, key, 0) : NULL;
     if (!key) rc = ERROR_INVALID_PARAMETER;
-    else if (!o) rc = FWP_E_PROVIDER_NOT_FOUND;
+    else if (!o) rc = not_found;
     else remove_object(engine, o);
     LEAVE
+}
+
+uint32_t FwpmProviderDeleteByKey0(void *engineHandle, const GUID *key)
+{
+    return delete_by_key(engineHandle, PROVIDER, key, FWP_E_PROVIDER_NOT_FOUND);
 }
 
 uint32_t FwpmSubLayerAdd0(void *engineHandle, const FWPM_SUBLAYER0 *subLayer, void *sd)
@@ -218,12 +223,7 @@ uint32_t FwpmSubLayerAdd0(void *engineHandle, const FWPM_SUBLAYER0 *subLayer, vo
 
 uint32_t FwpmSubLayerDeleteByKey0(void *engineHandle, const GUID *key)
 {
-    ENTER(engineHandle)
-    object *o = key ? find(SUBLAYER, key, 0) : NULL;
-    if (!key) rc = ERROR_INVALID_PARAMETER;
-    else if (!o) rc = FWP_E_SUBLAYER_NOT_FOUND;
-    else remove_object(engine, o);
-    LEAVE
+    return delete_by_key(engineHandle, SUBLAYER, key, FWP_E_SUBLAYER_NOT_FOUND);
 }
 
 uint32_t FwpmFilterAdd0(void *engineHandle, const FWPM_FILTER0 *filter, void *sd, uint64_t *id)
