@@ -89,7 +89,7 @@ public static class GeoDatIndex
         {
             case 0: Varint(d, ref pos); break;
             case 1: pos += 8; break;
-            case 2: pos += (int)Varint(d, ref pos); break;
+            case 2: var len = (int)Varint(d, ref pos); pos += len; break;
             case 5: pos += 4; break;
             default: throw new InvalidDataException($"wire type {wire}");
         }

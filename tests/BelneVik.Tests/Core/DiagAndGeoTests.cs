@@ -49,12 +49,14 @@ public class DiagAndGeoTests
     {
         using var dir = new TempDir();
         File.WriteAllBytes(Path.Combine(dir.Path, "geosite.dat"), DatFile("CATEGORY-ADS", "GOOGLE"));
+        File.WriteAllBytes(Path.Combine(dir.Path, "geoip.dat"), DatFile("CN", "PRIVATE", "RU"));
         var probe = GeoDatIndex.ProbeFor(dir.Path);
 
         Assert.True(probe("geosite.dat", "google"));
         Assert.True(probe("geosite.dat", "category-ads"));
         Assert.False(probe("geosite.dat", "ru"));
-        Assert.False(probe("geoip.dat", "ru"));
+        Assert.True(probe("geoip.dat", "ru"));
+        Assert.False(probe("geoip.dat", "us"));
     }
 
     [Fact]
@@ -120,7 +122,8 @@ public class DiagAndGeoTests
         foreach (var code in codes)
         {
             var c = Encoding.UTF8.GetBytes(code);
-            byte[] entry = [0x0A, (byte)c.Length, .. c, 0x12, 0x02, 0x08, 0x01];
+            // Each entry carries a list of CIDRs (10.0.0.0/8, 172.16.0.0/12), as real geo files do.
+            byte[] entry = [0x0A, (byte)c.Length, .. c, 0x12, 0x08, 0x0A, 0x04, 10, 0, 0, 0, 0x10, 8, 0x12, 0x08, 0x0A, 0x04, 172, 16, 0, 0, 0x10, 12];
             ms.Write([0x0A, (byte)entry.Length, .. entry]);
         }
         return ms.ToArray();
