@@ -101,7 +101,7 @@ public sealed class SubscriptionStore
             try
             {
                 list.Add(SubscriptionParser.ParseText(
-                    s.SourceUrl, s.DecodedText, s.Headers, onSkip));
+                    s.SourceUrl, s.DecodedText, s.Headers, onSkip) with { FetchedAt = s.FetchedAt });
             }
             catch (Exception ex)
             {

@@ -92,4 +92,23 @@ public class SubscriptionTests
         var stored = Assert.Single(reopened.LoadStored());
         Assert.Equal(("Served", 2), (stored.Title, stored.Profiles.Count));
     }
+
+    [Fact]
+    public async Task Reload_KeepsEachSubscriptionsFetchTime()
+    {
+        using var dir = new TempDir();
+        using var server = new TestHttpServer(ctx => TestHttpServer.Write(ctx, Vless));
+        var fingerprint = DeviceFingerprint.Resolve("1.0.0");
+        SubscriptionRepository.ImportOutcome.Imported refreshed;
+        using (var repo = new SubscriptionRepository(fingerprint, store: new SubscriptionStore(dir.Path), fetcher: new SubscriptionFetcher()))
+        {
+            await repo.ImportFromSubscriptionUrlAsync(server.Url("/a"));
+            await repo.ImportFromSubscriptionUrlAsync(server.Url("/b"));
+            refreshed = Assert.IsType<SubscriptionRepository.ImportOutcome.Imported>(await repo.ImportFromSubscriptionUrlAsync(server.Url("/a")));
+        }
+
+        using var reopened = new SubscriptionRepository(fingerprint, store: new SubscriptionStore(dir.Path), fetcher: new SubscriptionFetcher());
+        var newest = reopened.LoadStored().MaxBy(s => s.FetchedAt)!;
+        Assert.Equal((server.Url("/a"), refreshed.Subscription.FetchedAt), (newest.SourceUrl, newest.FetchedAt));
+    }
 }
