@@ -44,7 +44,7 @@ public static class ProxyProfileShareUrl
         PutStreamSettings(query, p.StreamSettings);
 
         var sb = new StringBuilder("vless://");
-        // Only the UUID is escaped; the address and port go in exactly as stored.
+        // Only the UUID is escaped; the port goes in as stored, an IPv6 address in brackets.
         sb.Append(Enc(p.Uuid)).Append('@').Append(HostPart(p.Address)).Append(':').Append(p.Port);
         sb.Append(RenderQuery(query));
         AppendFragment(sb, p.Tag);

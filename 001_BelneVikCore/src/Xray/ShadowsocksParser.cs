@@ -96,11 +96,11 @@ public static class ShadowsocksParser
         var method = methodPass[..mpSep];
         var password = methodPass[(mpSep + 1)..];
 
-        // Everything before the last ':' stays in the host, so "[::1]:8388" gives host "[::1]"
-        // with its brackets.
+        // Everything before the last ':' is the host, so "[::1]:8388" gives host "::1", held
+        // bare like the other parsers' IPv6 hosts.
         var hpSep = hostPort.LastIndexOf(':');
         if (hpSep <= 0) throw new ShareUrlParseException("ss legacy: no ':' in host:port");
-        var host = hostPort[..hpSep];
+        var host = hostPort[..hpSep].Trim('[', ']');
         if (!int.TryParse(hostPort[(hpSep + 1)..], out var port))
             throw new ShareUrlParseException("ss legacy: port not int");
 

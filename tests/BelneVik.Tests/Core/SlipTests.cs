@@ -37,6 +37,7 @@ public class SlipTests
     [InlineData("vless://11111111-2222-3333-4444-555555555555@[2001:db8::1]:443?type=tcp&security=tls&sni=v6.example#v6")]
     [InlineData("trojan://pw@[2001:db8::1]:443#v6")]
     [InlineData("ss://Y2hhY2hhMjAtaWV0Zi1wb2x5MTMwNTpwYXNzd29yZA@[2001:db8::1]:8388#v6")]
+    [InlineData("ss://YWVzLTI1Ni1nY206cHdAWzIwMDE6ZGI4OjoxXTo4Mzg4#v6")]
     [InlineData("hysteria2://pw@[2001:db8::1]:443/#v6")]
     public void Ipv6Server_IsBareInTheProfileAndConfigs_BracketedInTheLink(string link)
     {
