@@ -16,7 +16,10 @@ public static class DiagBundle
     {
         var desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolderOption.Create);
         Directory.CreateDirectory(desktop);
-        var path = Path.Combine(desktop, $"BelneVik-diag-{DateTime.Now:yyyyMMdd-HHmmss}.zip");
+        var stem = Path.Combine(desktop, $"BelneVik-diag-{DateTime.Now:yyyyMMdd-HHmmss}");
+        // A second bundle within the same second gets a number rather than failing on the first.
+        var path = stem + ".zip";
+        for (var n = 2; File.Exists(path); n++) path = $"{stem}-{n}.zip";
 
         var app = Assembly.GetEntryAssembly();
         var version = app?.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion

@@ -31,8 +31,10 @@ public class DiagAndGeoTests
     {
         FileLog.Write("app", "INFO", "for the bundle");
         var path = DiagBundle.Save("заметка", "1.2.3", null);
+        var second = DiagBundle.Save();
         try
         {
+            Assert.NotEqual(path, second);
             using var zip = ZipFile.OpenRead(path);
             Assert.Contains(zip.Entries, e => e.FullName == "logs/app.log");
             using var info = new StreamReader(zip.GetEntry("info.txt")!.Open());
@@ -41,7 +43,7 @@ public class DiagAndGeoTests
             Assert.Contains("sing-box: 1.2.3", text);
             Assert.Contains("xray: —", text);
         }
-        finally { File.Delete(path); }
+        finally { File.Delete(path); File.Delete(second); }
     }
 
     [Fact]
