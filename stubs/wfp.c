@@ -20,7 +20,6 @@
 #define ERROR_INVALID_HANDLE 6u
 #define ERROR_INVALID_PARAMETER 87u
 #define ERROR_NOT_FOUND 1168u
-#define FWP_E_FILTER_NOT_FOUND 0x80320003u
 #define FWP_E_PROVIDER_NOT_FOUND 0x80320005u
 #define FWP_E_SUBLAYER_NOT_FOUND 0x80320007u
 #define FWP_E_ALREADY_EXISTS 0x80320009u
@@ -45,9 +44,9 @@ typedef struct {
 } FWPM_FILTER0;
 
 enum kind { PROVIDER, SUBLAYER, FILTER };
-enum state { LIVE, ADDED_IN_TXN, DELETED_IN_TXN, GONE };
-/* engine: the session that added it; txn: the engine whose open transaction added or deleted it. */
-typedef struct { enum kind kind; enum state state; int engine, txn; GUID key; uint64_t id; char name[128]; } object;
+enum state { LIVE, ADDED_IN_TXN, GONE };
+/* engine: the session that added it. */
+typedef struct { enum kind kind; enum state state; int engine; GUID key; uint64_t id; char name[128]; } object;
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static struct { int open, in_txn; } engines[MAX_ENGINES];
@@ -63,11 +62,10 @@ static int engine_of(void *handle)
 
 static int visible(const object *o) { return o->state == LIVE || o->state == ADDED_IN_TXN; }
 
-static object *find(enum kind kind, const GUID *key, uint64_t id)
+static object *find(enum kind kind, const GUID *key)
 {
     for (size_t i = 0; i < count; i++)
-        if (objects[i].kind == kind && visible(&objects[i])
-            && (kind == FILTER ? objects[i].id == id : memcmp(&objects[i].key, key, sizeof(GUID)) == 0))
+        if (objects[i].kind == kind && visible(&objects[i]) && memcmp(&objects[i].key, key, sizeof(GUID)) == 0)
             return &objects[i];
     return NULL;
 }
@@ -81,18 +79,12 @@ static object *add(int engine, enum kind kind, const GUID *key, const wchar *nam
     object *o = &objects[count++];
     memset(o, 0, sizeof *o);
     o->kind = kind;
-    o->engine = o->txn = engine;
+    o->engine = engine;
     o->key = *key;
     o->state = engines[engine].in_txn ? ADDED_IN_TXN : LIVE;
     for (size_t i = 0; name && name[i] && i < sizeof o->name - 1; i++)
         o->name[i] = name[i] < 128 ? (char)name[i] : '?';
     return o;
-}
-
-static void remove_object(int engine, object *o)
-{
-    o->state = engines[engine].in_txn && o->state == LIVE ? DELETED_IN_TXN : GONE;
-    o->txn = engine;
 }
 
 /* Writes the committed filters, one line each, for whoever wants to see what is engaged. */
@@ -104,20 +96,17 @@ static void snapshot(void)
     FILE *f = fopen(path, "w");
     if (!f) return;
     for (size_t i = 0; i < count; i++)
-        if (objects[i].kind == FILTER && (objects[i].state == LIVE || objects[i].state == DELETED_IN_TXN))
+        if (objects[i].kind == FILTER && objects[i].state == LIVE)
             fprintf(f, "%llu\t%s\n", (unsigned long long)objects[i].id, objects[i].name);
     fclose(f);
 }
 
-/* Ends the engine's transaction: commit keeps what it added and drops what it deleted; abort the reverse. */
+/* Ends the engine's transaction: commit keeps what it added, abort drops it. */
 static void end_txn(int engine, int commit)
 {
-    for (size_t i = 0; i < count; i++) {
-        object *o = &objects[i];
-        if (o->txn != engine) continue;
-        if (o->state == ADDED_IN_TXN) o->state = commit ? LIVE : GONE;
-        else if (o->state == DELETED_IN_TXN) o->state = commit ? GONE : LIVE;
-    }
+    for (size_t i = 0; i < count; i++)
+        if (objects[i].engine == engine && objects[i].state == ADDED_IN_TXN)
+            objects[i].state = commit ? LIVE : GONE;
     engines[engine].in_txn = 0;
 }
 
@@ -190,40 +179,21 @@ uint32_t FwpmProviderAdd0(void *engineHandle, const FWPM_PROVIDER0 *provider, vo
     (void)sd;
     ENTER(engineHandle)
     if (!provider) rc = ERROR_INVALID_PARAMETER;
-    else if (find(PROVIDER, &provider->providerKey, 0)) rc = FWP_E_ALREADY_EXISTS;
+    else if (find(PROVIDER, &provider->providerKey)) rc = FWP_E_ALREADY_EXISTS;
     else add(engine, PROVIDER, &provider->providerKey, provider->displayData.name);
     LEAVE
 }
 
-static uint32_t delete_by_key(void *engineHandle, enum kind kind, const GUID *key, uint32_t not_found)
-{
-    ENTER(engineHandle)
-    object *o = key ? find(kind, key, 0) : NULL;
-    if (!key) rc = ERROR_INVALID_PARAMETER;
-    else if (!o) rc = not_found;
-    else remove_object(engine, o);
-    LEAVE
-}
-
-uint32_t FwpmProviderDeleteByKey0(void *engineHandle, const GUID *key)
-{
-    return delete_by_key(engineHandle, PROVIDER, key, FWP_E_PROVIDER_NOT_FOUND);
-}
 
 uint32_t FwpmSubLayerAdd0(void *engineHandle, const FWPM_SUBLAYER0 *subLayer, void *sd)
 {
     (void)sd;
     ENTER(engineHandle)
     if (!subLayer) rc = ERROR_INVALID_PARAMETER;
-    else if (subLayer->providerKey && !find(PROVIDER, subLayer->providerKey, 0)) rc = FWP_E_PROVIDER_NOT_FOUND;
-    else if (find(SUBLAYER, &subLayer->subLayerKey, 0)) rc = FWP_E_ALREADY_EXISTS;
+    else if (subLayer->providerKey && !find(PROVIDER, subLayer->providerKey)) rc = FWP_E_PROVIDER_NOT_FOUND;
+    else if (find(SUBLAYER, &subLayer->subLayerKey)) rc = FWP_E_ALREADY_EXISTS;
     else add(engine, SUBLAYER, &subLayer->subLayerKey, subLayer->displayData.name);
     LEAVE
-}
-
-uint32_t FwpmSubLayerDeleteByKey0(void *engineHandle, const GUID *key)
-{
-    return delete_by_key(engineHandle, SUBLAYER, key, FWP_E_SUBLAYER_NOT_FOUND);
 }
 
 uint32_t FwpmFilterAdd0(void *engineHandle, const FWPM_FILTER0 *filter, void *sd, uint64_t *id)
@@ -231,21 +201,11 @@ uint32_t FwpmFilterAdd0(void *engineHandle, const FWPM_FILTER0 *filter, void *sd
     (void)sd;
     ENTER(engineHandle)
     if (!filter || (filter->numFilterConditions && !filter->filterCondition)) { rc = ERROR_INVALID_PARAMETER; goto out; }
-    if (filter->providerKey && !find(PROVIDER, filter->providerKey, 0)) { rc = FWP_E_PROVIDER_NOT_FOUND; goto out; }
-    if (!find(SUBLAYER, &filter->subLayerKey, 0)) { rc = FWP_E_SUBLAYER_NOT_FOUND; goto out; }
+    if (filter->providerKey && !find(PROVIDER, filter->providerKey)) { rc = FWP_E_PROVIDER_NOT_FOUND; goto out; }
+    if (!find(SUBLAYER, &filter->subLayerKey)) { rc = FWP_E_SUBLAYER_NOT_FOUND; goto out; }
     object *o = add(engine, FILTER, &filter->filterKey, filter->displayData.name);
     o->id = next_filter_id++;
     if (id) *id = o->id;
-    if (!engines[engine].in_txn) snapshot();
-    LEAVE
-}
-
-uint32_t FwpmFilterDeleteById0(void *engineHandle, uint64_t id)
-{
-    ENTER(engineHandle)
-    object *o = find(FILTER, NULL, id);
-    if (!o) { rc = FWP_E_FILTER_NOT_FOUND; goto out; }
-    remove_object(engine, o);
     if (!engines[engine].in_txn) snapshot();
     LEAVE
 }

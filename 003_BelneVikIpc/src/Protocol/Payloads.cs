@@ -91,9 +91,8 @@ public static class Payloads
         public string? HappRouting { get; init; }
     }
 
-    public sealed class EmptyParams
+    public sealed class EmptyRequest
     {
-        public static readonly EmptyParams Instance = new();
     }
 
     public sealed class EmptyResponse
