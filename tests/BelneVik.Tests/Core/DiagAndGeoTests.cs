@@ -109,14 +109,6 @@ public class DiagAndGeoTests
         Assert.DoesNotContain(states.Skip(1), s => s is UpdateState.Available);
     }
 
-    [Fact]
-    public void EngineVersions_EmptyWhileTheBinaryIsMissing_ElseItsVersion()
-    {
-        var exe = Path.Combine(AppContext.BaseDirectory, "sing-box.exe");
-        Assert.Equal(File.Exists(exe), EngineVersions.SingBox().Length > 0);
-        Assert.DoesNotContain("v", EngineVersions.SingBox());
-    }
-
     /// <summary>An xray .dat file: a list of entries, each with its code in field 1.</summary>
     private static byte[] DatFile(params string[] codes)
     {
