@@ -41,11 +41,8 @@ public static class SubscriptionParser
         if (XrayJsonSubscriptionParser.LooksLikeJson(text))
         {
             var env = XrayJsonSubscriptionParser.ParseWithTemplates(text, onSkip);
-            // Header names are matched in lower case, as on the text path below.
-            var lowered = new Dictionary<string, string>();
-            foreach (var (k, v) in headers)
-                lowered[k.ToLowerInvariant()] = v;
-            var jsonMeta = ParseHappHeaders(lowered);
+            // No inline comments here: the headers alone, matched as on the text path below.
+            var jsonMeta = ParseHappHeaders(MergeHeaders(new Dictionary<string, string>(), headers));
             return BuildSubscription(sourceUrl, env.Profiles, jsonMeta) with
             {
                 XrayTemplates = env.Templates,
@@ -74,13 +71,20 @@ public static class SubscriptionParser
             if (p != null) profiles.Add(p);
         }
 
+        var merged = MergeHeaders(inlineMeta, headers);
+        var subscription = BuildSubscription(sourceUrl, profiles, ParseHappHeaders(merged));
+        return subscription with { HappRoutingJson = HappRoutingFrom(merged) };
+    }
+
+    private static Dictionary<string, string> MergeHeaders(
+        IReadOnlyDictionary<string, string> inlineMeta, IReadOnlyDictionary<string, string> headers)
+    {
         // Inline values go in first, so a response header with the same key overrides the inline
         // comment.
         var merged = new Dictionary<string, string>(inlineMeta, StringComparer.OrdinalIgnoreCase);
         foreach (var (k, v) in headers)
             merged[k.ToLowerInvariant()] = v;
-        var subscription = BuildSubscription(sourceUrl, profiles, ParseHappHeaders(merged));
-        return subscription with { HappRoutingJson = HappRoutingFrom(merged) };
+        return merged;
     }
 
     /// <summary>Значение заголовка `routing`, декодированное через HappRoutingProfile.DecodeHeader; нет заголовка — null.</summary>
