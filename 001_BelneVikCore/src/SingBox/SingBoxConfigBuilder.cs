@@ -722,10 +722,10 @@ public static class SingBoxConfigBuilder
             }
         }
 
-        // Reached when there is no scheme or an unrecognised one; the whole trimmed value becomes
+        // Reached when there is no scheme or an unrecognised one; what follows any scheme becomes
         // the server.
         node["type"] = "udp";
-        node["server"] = value;
+        node["server"] = rest;
         return node;
     }
 

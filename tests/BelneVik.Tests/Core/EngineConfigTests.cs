@@ -21,6 +21,8 @@ public class EngineConfigTests
         var vpn = direct["outbounds"]!.AsArray().First(o => (string?)o!["tag"] == SingBoxConfigBuilder.OutboundVpn)!;
         Assert.Equal(("trojan", "t.example", 443), ((string?)vpn["type"], (string?)vpn["server"], (int)vpn["server_port"]!));
         Assert.Equal(SingBoxConfigBuilder.TunInterfaceName, (string?)direct["inbounds"]![0]!["interface_name"]);
+        var dns = JsonNode.Parse(SingBoxConfigBuilder.ForProfile(plain, dnsEndpoint: "udp://1.1.1.1"))!["dns"]!["servers"]![0]!;
+        Assert.Equal(("udp", "1.1.1.1"), ((string?)dns["type"], (string?)dns["server"]));
 
         var inbound = new SocksInbound(10808, "user", "pass");
         var bridged = JsonNode.Parse(SingBoxConfigBuilder.ForProfile(reality, inbound))!;
