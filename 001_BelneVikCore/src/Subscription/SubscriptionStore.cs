@@ -12,7 +12,8 @@ namespace BelneVik.Core.Subscription;
 /// Stored as a small JSON file at
 /// <c>%LocalAppData%\BelneVik\subscriptions-v1.bin</c> and protected with
 /// DPAPI (<see cref="ProtectedData"/>, LocalUser scope). Best-effort
-/// throughout: a corrupt or missing file always degrades to "no subscriptions".
+/// throughout: a corrupt or missing file always degrades to "no subscriptions";
+/// a file that can't be read right now throws and is kept.
 /// </summary>
 public sealed class SubscriptionStore
 {
@@ -169,10 +170,11 @@ public sealed class SubscriptionStore
             var plain = ProtectedData.Unprotect(raw, Entropy, DataProtectionScope.CurrentUser);
             return JsonSerializer.Deserialize<FileDto>(plain, JsonOpts) ?? new FileDto();
         }
-        catch (Exception)
+        catch (Exception ex) when (ex is not System.IO.IOException)
         {
-            // Any failure to read, decrypt or deserialize deletes the file, so an unreadable store
-            // is never retried and the next write starts from an empty list.
+            // A failure to decrypt or deserialize deletes the file, so an unreadable store is
+            // never retried and the next write starts from an empty list. An IO error such as a
+            // lock held by another process is thrown and the file is kept.
             try { System.IO.File.Delete(_filePath); } catch { /* ignore */ }
             return new FileDto();
         }

@@ -110,5 +110,10 @@ public class SubscriptionTests
         using var reopened = new SubscriptionRepository(fingerprint, store: new SubscriptionStore(dir.Path), fetcher: new SubscriptionFetcher());
         var newest = reopened.LoadStored().MaxBy(s => s.FetchedAt)!;
         Assert.Equal((server.Url("/a"), refreshed.Subscription.FetchedAt), (newest.SourceUrl, newest.FetchedAt));
+
+        // A store file locked by another handle fails the import and keeps every entry.
+        using (new FileStream(Path.Combine(dir.Path, "subscriptions-v1.bin"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.IsType<SubscriptionRepository.ImportOutcome.Failed>(reopened.ImportFromShareUrl(Trojan));
+        Assert.Equal(2, reopened.LoadStored().Count);
     }
 }
