@@ -618,9 +618,11 @@ public static class XrayConfigBuilder
                 break;
         }
 
+        // Whitelist resolves a named host as soon as an IP rule is checked, so the geoip rules
+        // see its address before the catch-all below sends it direct.
         var routing = new JsonObject
         {
-            ["domainStrategy"] = "AsIs",
+            ["domainStrategy"] = mode == RoutingMode.WhitelistVpn ? "IPOnDemand" : "AsIs",
             ["rules"] = rules
         };
 

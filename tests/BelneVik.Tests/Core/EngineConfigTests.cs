@@ -34,6 +34,10 @@ public class EngineConfigTests
         var proxy = xray["outbounds"]![0]!;
         Assert.Equal(("vless", "reality", "KEY"), ((string?)proxy["protocol"], (string?)proxy["streamSettings"]!["security"],
             (string?)proxy["streamSettings"]!["realitySettings"]!["publicKey"]));
+
+        // Whitelist routing resolves a named host before its geoip rules, else the catch-all takes it direct.
+        var whitelist = JsonNode.Parse(XrayConfigBuilder.ForProfile(reality, inbound, routingMode: BelneVik.Core.Vpn.RoutingMode.WhitelistVpn, geoIpAvailable: true))!;
+        Assert.Equal("IPOnDemand", (string?)whitelist["routing"]!["domainStrategy"]);
     }
 
     [Fact]
