@@ -87,10 +87,13 @@ public sealed class PingRepository
     {
         PingResult result = await ProbeOneAsync(profile, ct).ConfigureAwait(false);
         // This is checked after the await, because the batch may have been replaced while the
-        // probe ran.
-        if (ct.IsCancellationRequested) return;
-        _results[profile.StableKey] = result;
-        Updated?.Invoke(profile.StableKey, result);
+        // probe ran; the gate keeps ProbeAll from cancelling between the check and the write.
+        lock (_gate)
+        {
+            if (ct.IsCancellationRequested) return;
+            _results[profile.StableKey] = result;
+            Updated?.Invoke(profile.StableKey, result);
+        }
     }
 
     private static async Task<PingResult> ProbeOneAsync(IProxyProfile profile, CancellationToken ct)
