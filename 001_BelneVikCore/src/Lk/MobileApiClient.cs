@@ -172,7 +172,7 @@ public sealed class MobileApiClient : IDisposable
             HotReloadEndpoints(parsed);
             return new ApiResult<T>.Ok(parsed);
         }
-        catch (TaskCanceledException) when (ct.IsCancellationRequested)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             throw; // нормальная отмена: пробрасываем наверх, не маскируем
         }
