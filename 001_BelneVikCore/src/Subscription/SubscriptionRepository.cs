@@ -11,16 +11,18 @@ public sealed class SubscriptionRepository : IDisposable
     private readonly SubscriptionFetcher _fetcher;
     private readonly SubscriptionStore _store;
     private readonly Action<string>? _log;
-    private readonly bool _ownsDependencies;
+    private readonly bool _ownsApi;
+    private readonly bool _ownsFetcher;
 
     public SubscriptionRepository(DeviceFingerprint fingerprint,
         MobileApiClient? api = null, SubscriptionFetcher? fetcher = null, SubscriptionStore? store = null,
         Action<string>? log = null)
     {
         _fingerprint = fingerprint;
-        // Ownership is all-or-nothing. Passing either api or fetcher means Dispose disposes
-        // neither client, and the store is never disposed here.
-        _ownsDependencies = api == null && fetcher == null;
+        // Dispose disposes only the clients created here; passed-in ones stay with the caller,
+        // and the store is never disposed here.
+        _ownsApi = api == null;
+        _ownsFetcher = fetcher == null;
         _api = api ?? new MobileApiClient(null);
         _fetcher = fetcher ?? new SubscriptionFetcher(null);
         _store = store ?? new SubscriptionStore(null);
@@ -173,9 +175,8 @@ public sealed class SubscriptionRepository : IDisposable
 
     public void Dispose()
     {
-        if (!_ownsDependencies) return; // shared instances owned by the caller
-        _api.Dispose();
-        _fetcher.Dispose();
+        if (_ownsApi) _api.Dispose();
+        if (_ownsFetcher) _fetcher.Dispose();
     }
 
     /// Outcome of an attempt to load a subscription.
