@@ -68,6 +68,8 @@ public static class XrayConfigBuilder
         var outbounds = new JsonArray { BuildOutbound(profile) };
         var dialer = DialerOutbound(profile);
         if (dialer is not null) outbounds.Add(dialer);
+        // A dialer left out for bad JSON or a missing tag takes its dialerProxy reference with it.
+        else (outbounds[0]!["streamSettings"]?["sockopt"] as JsonObject)?.Remove("dialerProxy");
         return outbounds;
     }
 
@@ -324,7 +326,7 @@ public static class XrayConfigBuilder
             "mbps" or "m" or "" => value * 125_000,
             "kbps" or "k" => value * 125,
             "gbps" or "g" => value * 125_000_000,
-            "bps" or "b" => value,
+            "bps" or "b" => value / 8,
             _ => -1,
         };
         // The cast truncates. For example, "0.9b" gives 0 and "1.5k" gives 187.
