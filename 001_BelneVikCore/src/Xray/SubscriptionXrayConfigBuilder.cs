@@ -154,9 +154,12 @@ public static class SubscriptionXrayConfigBuilder
         if ((happ is not null && !happ.GlobalProxy) || (!userRules && fallbackRoutingMode == RoutingMode.WhitelistVpn))
             builtRules.Add(new JsonObject { ["type"] = "field", ["network"] = "tcp,udp", ["outboundTag"] = DirectTag });
         routing["rules"] = builtRules;
-        // A domainStrategy set by the template is kept; Happ's value or "AsIs" is used only when
-        // it is absent.
-        if (routing["domainStrategy"] is null) routing["domainStrategy"] = happ?.DomainStrategy ?? "AsIs";
+        // A domainStrategy set by the template is kept; Happ's value, or else "IPOnDemand" for the
+        // whitelist fallback (its geoip rules must see a named host's address) and "AsIs" for the
+        // rest, is used only when it is absent.
+        if (routing["domainStrategy"] is null)
+            routing["domainStrategy"] = happ?.DomainStrategy
+                ?? (!userRules && fallbackRoutingMode == RoutingMode.WhitelistVpn ? "IPOnDemand" : "AsIs");
 
         bool happDns = false;
         // DNS precedence is template servers, then Happ's remote DNS, then the app setting. Happ

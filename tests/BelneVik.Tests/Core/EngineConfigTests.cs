@@ -38,6 +38,8 @@ public class EngineConfigTests
         // Whitelist routing resolves a named host before its geoip rules, else the catch-all takes it direct.
         var whitelist = JsonNode.Parse(XrayConfigBuilder.ForProfile(reality, inbound, routingMode: BelneVik.Core.Vpn.RoutingMode.WhitelistVpn, geoIpAvailable: true))!;
         Assert.Equal("IPOnDemand", (string?)whitelist["routing"]!["domainStrategy"]);
+        var template = SubscriptionXrayConfigBuilder.Build(reality, "{}", null, inbound, (_, _) => true, fallbackRoutingMode: BelneVik.Core.Vpn.RoutingMode.WhitelistVpn);
+        Assert.Equal("IPOnDemand", (string?)JsonNode.Parse(template.Json)!["routing"]!["domainStrategy"]);
     }
 
     [Fact]
