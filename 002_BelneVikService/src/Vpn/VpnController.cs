@@ -70,7 +70,7 @@ internal sealed class VpnController : IAsyncDisposable
     public async Task ConnectAsync(string vlessUri, TunnelOptions? options = null, CancellationToken ct = default)
     {
         // A user-driven action supersedes any pending background auto-reconnect.
-        CancelAutoReconnect();
+        var supersedesRetry = CancelAutoReconnect();
 
         // CancelAutoReconnect runs before waiting on the gate. A retry loop that is sleeping or
         // waiting for the gate therefore exits instead of competing with this call.
@@ -78,8 +78,8 @@ internal sealed class VpnController : IAsyncDisposable
         try
         {
             // Only the in-flight states are rejected. Disconnected, Error and Connected all fall
-            // through to a new connect.
-            if (_state is VpnState.Connecting or VpnState.Disconnecting)
+            // through to a new connect, and so does the Connecting a cancelled retry left behind.
+            if (_state is VpnState.Disconnecting || (_state is VpnState.Connecting && !supersedesRetry))
                 throw new InvalidOperationException($"Cannot connect while in state {_state}.");
 
             _autoReconnectAttempt = 0;
@@ -126,7 +126,7 @@ internal sealed class VpnController : IAsyncDisposable
     public async Task SwitchServerAsync(string newVlessUri, TunnelOptions? options = null, CancellationToken ct = default)
     {
         // Explicit server switch wins over background auto-reconnect.
-        CancelAutoReconnect();
+        var supersedesRetry = CancelAutoReconnect();
 
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
@@ -142,7 +142,7 @@ internal sealed class VpnController : IAsyncDisposable
                 return;
             }
 
-            if (_state is VpnState.Connecting or VpnState.Disconnecting)
+            if (_state is VpnState.Disconnecting || (_state is VpnState.Connecting && !supersedesRetry))
                 throw new InvalidOperationException($"Cannot switch server while in state {_state}.");
 
             // Keep state as Connecting while we hot-swap so the UI shows activity.
@@ -562,9 +562,9 @@ internal sealed class VpnController : IAsyncDisposable
 
     /// <summary>
     /// The source is swapped out under the lock and cancelled outside it. This does not wait for
-    /// the loop, which notices cancellation at its next await.
+    /// the loop, which notices cancellation at its next await. True when a retry loop was pending.
     /// </summary>
-    private void CancelAutoReconnect()
+    private bool CancelAutoReconnect()
     {
         CancellationTokenSource? pending;
         lock (_autoReconnectLock)
@@ -577,6 +577,7 @@ internal sealed class VpnController : IAsyncDisposable
             try { pending.Cancel(); } catch { }
             try { pending.Dispose(); } catch { }
         }
+        return pending is not null;
     }
 
     private async Task TransitionToErrorAsync(string error)

@@ -96,7 +96,7 @@ public class PipeMethodTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task DeadEngine_IsRestarted_AndConnectWhileReconnectingIsRefused()
+    public async Task DeadEngine_IsRestarted_AndConnectWhileReconnectingConnects()
     {
         await _svc.StateAfterAsync(IpcConstants.Methods.Connect, new { uri = Link(Native) });
         _svc.WaitForState("Connected");
@@ -107,9 +107,8 @@ public class PipeMethodTests : IAsyncLifetime
 
         KillSingBox();
         _svc.WaitForState("Connecting");
-        var refused = await _svc.CallAsync(IpcConstants.Methods.Connect, new { uri = Link(Native) });
-        Assert.Equal(-32001, refused.Error!.Code);
-        Assert.Contains("Connecting", refused.Error.Message);
+        Assert.Equal("Connected", await _svc.StateAfterAsync(IpcConstants.Methods.Connect, new { uri = Link(Native) }));
+        Assert.Equal(["sing-box.exe"], ServiceProcess.Engines());
         Assert.Equal("Disconnected", await _svc.StateAfterAsync(IpcConstants.Methods.Disconnect));
     }
 
