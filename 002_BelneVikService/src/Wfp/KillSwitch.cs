@@ -4,8 +4,8 @@ using Microsoft.Extensions.Logging;
 namespace BelneVik.Service.Wfp;
 
 /// <summary>
-/// Owns at most one WFP engine handle at a time. Every filter lives in that handle's dynamic
-/// session, so closing the handle is what removes the kill switch. Public entry points serialize on
+/// Owns one WFP engine handle, and a second only while Apply replaces the first. Every filter lives
+/// in its handle's dynamic session, so closing the handle is what removes the kill switch. Public entry points serialize on
 /// _gate.
 /// </summary>
 internal sealed class KillSwitch : IDisposable
@@ -19,8 +19,8 @@ internal sealed class KillSwitch : IDisposable
     private readonly object _gate = new();
 
     /// <summary>
-    /// Zero means disengaged. It is set only after a successful commit, so IsEngaged stays false
-    /// while Apply is building filters and after Apply fails.
+    /// Zero means disengaged. It is set only after a successful commit, so IsEngaged keeps its
+    /// previous value while Apply is building filters and after Apply fails.
     /// </summary>
     private nint _engine = nint.Zero;
 
@@ -56,17 +56,18 @@ internal sealed class KillSwitch : IDisposable
     ///   </description></item>
     /// </list>
     /// <para>
-    /// Idempotent: releases any existing engine handle before opening a fresh one. Filter keys are random per
-    /// apply.
+    /// Idempotent: releases any existing engine handle once the fresh one has committed. Filter keys are random
+    /// per apply.
     /// </para>
     /// </summary>
     public void Apply(IReadOnlyCollection<string> proxyExePaths, string? tunAdapterAlias)
     {
         lock (_gate)
         {
-            // Closing the previous handle drops its filters before the new set is committed, so no
-            // kill-switch filters are installed between the two sessions.
-            if (_engine != nint.Zero) DisengageLocked();
+            // The previous handle stays open until the new set has committed, so traffic stays
+            // blocked while the shape changes and a failed apply leaves the previous filters in place.
+            nint previous = _engine;
+            int heapMark = _heapAllocations.Count, blobMark = _appIdBlobs.Count;
 
             // Null and "" both select the lockdown shape.
             bool includeTunPermit = !string.IsNullOrEmpty(tunAdapterAlias);
@@ -152,8 +153,15 @@ internal sealed class KillSwitch : IDisposable
                 rc = WfpNative.FwpmTransactionCommit0(engine);
                 if (rc != WfpNative.ERROR_SUCCESS) throw new WfpException("FwpmTransactionCommit0", rc);
 
-                // Stored only after commit; any earlier throw leaves _engine at zero.
+                // Stored only after commit; any earlier throw leaves _engine as it was.
                 _engine = engine;
+                if (previous != nint.Zero)
+                {
+                    try { WfpNative.FwpmEngineClose0(previous); }
+                    catch (Exception ex) { _log.LogWarning(ex, "FwpmEngineClose0 threw."); }
+                    FreeHeapAllocations(0, heapMark);
+                    FreeAppIdBlobs(0, blobMark);
+                }
                 _log.LogInformation("Kill switch engaged (shape={Shape}, TUN LUID 0x{Luid:X16}, {Count} proxy permits).",
                     includeTunPermit ? "full" : "lockdown-idle", tunLuid, proxyBlobs.Count);
             }
@@ -163,10 +171,9 @@ internal sealed class KillSwitch : IDisposable
                 // Closing the dynamic session also drops anything the transaction added.
                 try { WfpNative.FwpmTransactionAbort0(engine); } catch { }
                 try { WfpNative.FwpmEngineClose0(engine); } catch { }
-                // Only this attempt's buffers remain, because DisengageLocked cleared the lists
-                // before the engine was reopened.
-                FreeHeapAllocations();
-                FreeAppIdBlobs();
+                // Only this attempt's buffers are freed; the previous session keeps its own.
+                FreeHeapAllocations(heapMark);
+                FreeAppIdBlobs(blobMark);
                 throw;
             }
         }
@@ -397,25 +404,29 @@ internal sealed class KillSwitch : IDisposable
         return p;
     }
 
-    private void FreeHeapAllocations()
+    /// <summary>Frees the buffers from <paramref name="start"/> up to <paramref name="end"/> (the
+    /// list's end by default) and drops them from the list.</summary>
+    private void FreeHeapAllocations(int start = 0, int? end = null)
     {
         // Errors are swallowed so one failure does not leave the remaining buffers allocated; the
-        // list is cleared either way.
-        foreach (nint p in _heapAllocations)
+        // range is removed either way.
+        int stop = end ?? _heapAllocations.Count;
+        for (int i = start; i < stop; i++)
         {
-            try { Marshal.FreeHGlobal(p); } catch { }
+            try { Marshal.FreeHGlobal(_heapAllocations[i]); } catch { }
         }
-        _heapAllocations.Clear();
+        _heapAllocations.RemoveRange(start, stop - start);
     }
 
-    private void FreeAppIdBlobs()
+    private void FreeAppIdBlobs(int start = 0, int? end = null)
     {
-        foreach (nint blob in _appIdBlobs)
+        int stop = end ?? _appIdBlobs.Count;
+        for (int i = start; i < stop; i++)
         {
             // Copied to a local because FwpmFreeMemory0 takes the pointer by ref.
-            nint b = blob;
+            nint b = _appIdBlobs[i];
             try { WfpNative.FwpmFreeMemory0(ref b); } catch { }
         }
-        _appIdBlobs.Clear();
+        _appIdBlobs.RemoveRange(start, stop - start);
     }
 }
