@@ -55,7 +55,7 @@ internal sealed class ProxyRuntime : IAsyncDisposable
     private CancellationTokenSource? _watchdogCts;
     private Task? _watchdogTask;
     /// <summary>
-    /// _stopping suppresses the watchdog's reaction. _stopped makes the body of StopAsync run once.
+    /// _stopping suppresses the watchdog's reaction. _stopped makes a completed StopAsync run once per start.
     /// </summary>
     private bool _stopping;
     private bool _stopped;
@@ -96,8 +96,10 @@ internal sealed class ProxyRuntime : IAsyncDisposable
 
         // When nothing has been started yet, _singBox is null and this check passes.
         if (IsRunning) throw new InvalidOperationException("ProxyRuntime is already running. Call StopAsync first.");
-        // Reset so the new session's watchdog doesn't treat real crashes as a requested stop.
+        // Reset so the new session's watchdog doesn't treat real crashes as a requested stop, and
+        // so its StopAsync runs again.
         _stopping = false;
+        _stopped = false;
         RoutingNotice = null;
         var startedAtUtc = DateTime.UtcNow;
         // Milliseconds since StartAsync began, used only as a log prefix.
@@ -308,7 +310,6 @@ internal sealed class ProxyRuntime : IAsyncDisposable
             // A call after a completed stop returns here without touching the children, for
             // example the owner's StopAsync following the watchdog's.
             if (_stopped) return;
-            _stopped = true;
             if (_watchdogCts is not null)
             {
                 try { _watchdogCts.Cancel(); } catch { /* best-effort */ }
@@ -340,6 +341,8 @@ internal sealed class ProxyRuntime : IAsyncDisposable
                 _xray = null;
             }
 
+            // Set only once every child is stopped, so a stop that threw is done again next call.
+            _stopped = true;
             _log.LogInformation("ProxyRuntime stopped.");
         }
         finally
@@ -350,9 +353,13 @@ internal sealed class ProxyRuntime : IAsyncDisposable
 
     /// <summary>
     /// Disposal takes the best-effort path: routes are reverted and children ended, with their
-    /// exceptions swallowed.
+    /// exceptions swallowed. It is a requested stop, so the watchdog ignores the exits.
     /// </summary>
-    public ValueTask DisposeAsync() => new(SafeDisposeChildrenAsync());
+    public ValueTask DisposeAsync()
+    {
+        _stopping = true;
+        return new(SafeDisposeChildrenAsync());
+    }
 
     /// <summary>
     /// Watches the child processes under the tunnel. When one dies on its own, routes would
