@@ -40,7 +40,7 @@ typedef struct { uint32_t type; GUID filterTypeOrCalloutKey; } FWPM_ACTION0;
 typedef struct {
     GUID filterKey; FWPM_DISPLAY_DATA0 displayData; uint32_t flags; GUID *providerKey; FWP_BYTE_BLOB providerData;
     GUID layerKey, subLayerKey; FWP_VALUE0 weight; uint32_t numFilterConditions; void *filterCondition;
-    FWPM_ACTION0 action; uint64_t rawContext; GUID providerContextKey; void *reserved; uint64_t filterId; FWP_VALUE0 effectiveWeight;
+    FWPM_ACTION0 action; union { uint64_t rawContext; GUID providerContextKey; }; void *reserved; uint64_t filterId; FWP_VALUE0 effectiveWeight;
 } FWPM_FILTER0;
 
 enum kind { PROVIDER, SUBLAYER, FILTER };

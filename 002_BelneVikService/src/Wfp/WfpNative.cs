@@ -186,9 +186,10 @@ internal static class WfpNative
         public uint numFilterConditions;
         public nint filterCondition; // FWPM_FILTER_CONDITION0*
         public FWPM_ACTION0 action;
+        // Native union of UINT64 rawContext and GUID providerContextKey: rawContext is the key's
+        // first 8 bytes, the tail its last 8.
         public ulong rawContext;
-        // Provider context key (16 bytes), inlined to keep marshalling simple.
-        public Guid providerContextKeyTail;
+        public ulong providerContextKeyTail;
         public nint reserved; // FWP_BYTE_BLOB*, must be NULL
         public ulong filterId; // out
         public FWP_VALUE0 effectiveWeight; // out
