@@ -46,8 +46,10 @@ namespace BelneVik.App.ViewModels
                 switch (outcome)
                 {
                     case SubscriptionRepository.ImportOutcome.Imported imported:
-                        // Here any successful token import becomes the active subscription.
-                        ApplyActiveSubscription(imported.Subscription);
+                        // As in the manual refresh-all, it replaces the active subscription only when
+                        // none is active or it is that same one, so another active choice is kept.
+                        if (_activeSubscription is null || imported.Subscription.SourceUrl == _activeSubscription.SourceUrl)
+                            ApplyActiveSubscription(imported.Subscription);
                         FileLog.Write("subs", "INFO", $"auto-refresh ok: {imported.Subscription.Profiles.Count} server(s).");
                         break;
                     case SubscriptionRepository.ImportOutcome.AuthRequired:
