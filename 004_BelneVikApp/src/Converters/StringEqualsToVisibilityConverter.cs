@@ -55,6 +55,10 @@ namespace BelneVik.App.Converters
         /// </summary>
         private const char Separator = '\u2009'; // thin space substitute
 
+        private static readonly System.ComponentModel.DependencyPropertyDescriptor TextDescriptor =
+            System.ComponentModel.DependencyPropertyDescriptor.FromProperty(
+                System.Windows.Controls.TextBlock.TextProperty, typeof(System.Windows.Controls.TextBlock));
+
         public static double GetTracking(DependencyObject obj) => (double)obj.GetValue(TrackingProperty);
         public static void SetTracking(DependencyObject obj, double value) => obj.SetValue(TrackingProperty, value);
 
@@ -62,16 +66,33 @@ namespace BelneVik.App.Converters
         {
             if (d is not System.Windows.Controls.TextBlock tb) return;
             // Hook/unhook the Text content handler only while tracking is active.
-            var dp = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(
-                System.Windows.Controls.TextBlock.TextProperty, typeof(System.Windows.Controls.TextBlock));
             // Removing before adding means repeated tracking changes never attach the handler
             // twice.
-            dp.RemoveValueChanged(tb, OnTextChanged);
+            TextDescriptor.RemoveValueChanged(tb, OnTextChanged);
+            tb.Loaded -= OnLoaded;
+            tb.Unloaded -= OnUnloaded;
             if (e.NewValue is double td && td > 0.0)
-                dp.AddValueChanged(tb, OnTextChanged);
+            {
+                TextDescriptor.AddValueChanged(tb, OnTextChanged);
+                // The descriptor holds the text block strongly, so the handler is dropped while
+                // the block is out of the tree and attached again when it loads.
+                tb.Loaded += OnLoaded;
+                tb.Unloaded += OnUnloaded;
+            }
             // Runs even when tracking falls to 0, so separators added earlier are stripped.
             ApplyTracking(tb);
         }
+
+        private static void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            TextDescriptor.RemoveValueChanged(sender, OnTextChanged);
+            TextDescriptor.AddValueChanged(sender, OnTextChanged);
+            // Text set while the block was unloaded is spaced now.
+            ApplyTracking((System.Windows.Controls.TextBlock)sender);
+        }
+
+        private static void OnUnloaded(object sender, RoutedEventArgs e)
+            => TextDescriptor.RemoveValueChanged(sender, OnTextChanged);
 
         private static void OnTextChanged(object? sender, EventArgs e)
         {
@@ -87,7 +108,8 @@ namespace BelneVik.App.Converters
             // A string shorter than two characters has no gap to space.
             if (tracking <= 0 || cleaned.Length < 2)
             {
-                if (raw != cleaned) tb.Text = cleaned; // restore clean string
+                // SetCurrentValue keeps a binding on Text in place.
+                if (raw != cleaned) tb.SetCurrentValue(System.Windows.Controls.TextBlock.TextProperty, cleaned); // restore clean string
                 return;
             }
             // WPF has no native letter-spacing. Approximate: insert thin-space
@@ -98,7 +120,7 @@ namespace BelneVik.App.Converters
                 cleaned.ToCharArray());
             // Setting Text re-enters through OnTextChanged. The cleaned text is unchanged, so
             // spaced equals raw and the recursion stops.
-            if (raw != spaced) tb.Text = spaced;
+            if (raw != spaced) tb.SetCurrentValue(System.Windows.Controls.TextBlock.TextProperty, spaced);
         }
     }
 }
