@@ -126,9 +126,11 @@ namespace BelneVik.App.Deeplink
                 try
                 {
                     if (!File.Exists(path)) return;
-                    content = File.ReadAllText(path).Trim();
-                    // Deleting right after the read means each file is delivered once.
-                    File.Delete(path);
+                    // Opened exclusively and deleted on close, so a second reader of the same file
+                    // meets the lock, retries and finds it gone: each file is delivered once.
+                    using (var claim = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None, 4096, FileOptions.DeleteOnClose))
+                    using (var reader = new StreamReader(claim))
+                        content = reader.ReadToEnd().Trim();
                     break;
                 }
                 catch (FileNotFoundException)
