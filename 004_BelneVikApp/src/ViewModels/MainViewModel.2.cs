@@ -427,7 +427,9 @@ public sealed partial class MainViewModel : ObservableObject
             _uptimeTimer.Stop();
             _serviceWatchdogTimer?.Stop();
             DetachSystemHooks();
-            _client.CloseAsync();
+            // Waited for, since the process ends right after; CloseAsync never resumes on the UI
+            // thread, so this cannot deadlock, and its errors land in the catch below.
+            _client.CloseAsync().GetAwaiter().GetResult();
         }
         catch (Exception ex) { FileLog.Exception("app", "Cleanup", ex); }
     }
