@@ -4,9 +4,9 @@ using Microsoft.Extensions.Logging;
 namespace BelneVik.Service.Wfp;
 
 /// <summary>
-/// Owns one WFP engine handle, and a second only while Apply replaces the first. Every filter lives
-/// in its handle's dynamic session, so closing the handle is what removes the kill switch. Public entry points serialize on
-/// _gate.
+/// Owns one WFP engine handle, and a second only while Apply replaces the first. Every filter
+/// lives in its handle's dynamic session, so closing the handle is what removes the kill switch.
+/// Public entry points serialize on _gate.
 /// </summary>
 internal sealed class KillSwitch : IDisposable
 {
