@@ -859,15 +859,15 @@ public static class SingBoxConfigBuilder
         {
             rules.Add(new JsonObject
             {
-                ["rule_set"] = new JsonArray("geoip-ru"),
+                ["rule_set"] = new JsonArray(Vpn.GeoAssets.GeoIpRuleSetTag),
                 ["outbound"] = OutboundDirect,
             });
             ruleSets.Add(new JsonObject
             {
                 ["type"] = "local",
-                ["tag"] = "geoip-ru",
+                ["tag"] = Vpn.GeoAssets.GeoIpRuleSetTag,
                 ["format"] = "binary",
-                ["path"] = Path.Combine(Vpn.GeoAssets.DefaultDir, "geoip-ru.srs"),
+                ["path"] = Path.Combine(Vpn.GeoAssets.DefaultDir, Vpn.GeoAssets.GeoIpFile),
             });
         }
 
@@ -875,15 +875,15 @@ public static class SingBoxConfigBuilder
         {
             rules.Add(new JsonObject
             {
-                ["rule_set"] = new JsonArray("geosite-ru"),
+                ["rule_set"] = new JsonArray(Vpn.GeoAssets.GeoSiteRuleSetTag),
                 ["outbound"] = OutboundDirect,
             });
             ruleSets.Add(new JsonObject
             {
                 ["type"] = "local",
-                ["tag"] = "geosite-ru",
+                ["tag"] = Vpn.GeoAssets.GeoSiteRuleSetTag,
                 ["format"] = "binary",
-                ["path"] = Path.Combine(Vpn.GeoAssets.DefaultDir, "geosite-ru.srs"),
+                ["path"] = Path.Combine(Vpn.GeoAssets.DefaultDir, Vpn.GeoAssets.GeoSiteFile),
             });
         }
 

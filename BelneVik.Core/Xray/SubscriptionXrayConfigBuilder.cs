@@ -306,8 +306,8 @@ public static class SubscriptionXrayConfigBuilder
             stream["sockopt"] = sockopt;
         }
         // The ??= keeps keepalive values already set by the template.
-        sockopt["tcpKeepAliveIdle"] ??= 60;
-        sockopt["tcpKeepAliveInterval"] ??= 30;
+        sockopt["tcpKeepAliveIdle"] ??= XrayConfigBuilder.TcpKeepAliveIdleSec;
+        sockopt["tcpKeepAliveInterval"] ??= XrayConfigBuilder.TcpKeepAliveIntervalSec;
     }
 
     /// <summary>Чинит правило: ссылка на исходящий — с точным совпадением регистра, на балансировщик — только
@@ -379,14 +379,14 @@ public static class SubscriptionXrayConfigBuilder
             // 8 is the length of "geosite:". For example, "geosite:google@cn" checks code "google"
             // in geosite.dat.
             string code = Code(value[8..]);
-            return code.Length > 0 && geoHas("geosite.dat", code);
+            return code.Length > 0 && geoHas(XrayGeoData.GeoSiteFile, code);
         }
         if (value.StartsWith("geoip:", StringComparison.OrdinalIgnoreCase))
         {
             // 6 is the length of "geoip:". A leading "!" negation is skipped, so "geoip:!ru"
             // checks "ru".
             string code = Code(value[6..].TrimStart('!'));
-            return code.Length > 0 && geoHas("geoip.dat", code);
+            return code.Length > 0 && geoHas(XrayGeoData.GeoIpFile, code);
         }
         if (value.StartsWith("ext:", StringComparison.OrdinalIgnoreCase))
         {
@@ -545,13 +545,13 @@ public static class SubscriptionXrayConfigBuilder
                 break;
         }
         // The IP is preferred over the domain. When neither is set, a fixed address is used.
-        string ip2 = d.Ip ?? d.Domain ?? "1.1.1.1";
+        string host = d.Ip ?? d.Domain ?? "1.1.1.1";
         if (d.Type.ToUpperInvariant() == "DOT")
         {
-            notes.Add("DNS профиля Happ: DoT в xray нет — " + ip2 + " опрашивается по TCP");
-            return local ? "tcp+local://" + ip2 : "tcp://" + ip2;
+            notes.Add("DNS профиля Happ: DoT в xray нет — " + host + " опрашивается по TCP");
+            return local ? "tcp+local://" + host : "tcp://" + host;
         }
-        return local ? "tcp+local://" + ip2 : ip2;
+        return local ? "tcp+local://" + host : host;
     }
 
     /// <summary>DNS из настроек приложения: свой сервер или системный.</summary>
