@@ -233,24 +233,24 @@ public sealed class PingRepository
     private static byte[] BuildVersionNegotiationTrigger()
     {
         // The buffer is zero-filled past byte 22, which pads the packet to the full 1200 bytes.
-        byte[] d = new byte[QuicInitialMinBytes];
-        byte[] b = new byte[1];
-        RandomNumberGenerator.Fill(b);
+        byte[] packet = new byte[QuicInitialMinBytes];
+        byte[] firstByte = new byte[1];
+        RandomNumberGenerator.Fill(firstByte);
 
         // The top two bits are fixed, and the low six bits are random.
-        d[0] = (byte)(0xC0 | (b[0] & 0x3F)); // long header + fixed bit
-        d[1] = 0x1A; d[2] = 0x2A; d[3] = 0x3A; d[4] = 0x4A;
-        d[5] = 0x08; // DCID длиной 8
-        byte[] r8 = new byte[8];
-        RandomNumberGenerator.Fill(r8);
-        r8.CopyTo(d, 6);
-        d[14] = 0x08; // SCID длиной 8
+        packet[0] = (byte)(0xC0 | (firstByte[0] & 0x3F)); // long header + fixed bit
+        packet[1] = 0x1A; packet[2] = 0x2A; packet[3] = 0x3A; packet[4] = 0x4A;
+        packet[5] = 0x08; // DCID длиной 8
+        byte[] connectionId = new byte[8];
+        RandomNumberGenerator.Fill(connectionId);
+        connectionId.CopyTo(packet, 6);
+        packet[14] = 0x08; // SCID длиной 8
         // The buffer is refilled so the SCID gets fresh random bytes instead of repeating the
         // DCID.
-        RandomNumberGenerator.Fill(r8);
-        r8.CopyTo(d, 15);
+        RandomNumberGenerator.Fill(connectionId);
+        connectionId.CopyTo(packet, 15);
 
-        return d;
+        return packet;
     }
 
     /// <summary>Минимальный размер QUIC Initial‑датаграммы.</summary>

@@ -234,12 +234,12 @@ public static class XrayJsonSubscriptionParser
 
         string? maxRate = null, minRate = null;
         int? hopInterval = null;
-        JsonElement? fm;
+        JsonElement? finalMask;
         // Both "finalMask" and "finalmask" are accepted, and the camel-case key is checked first.
-        if (TryGetObject(ss, "finalMask", out var a1)) fm = a1;
-        else if (TryGetObject(ss, "finalmask", out var a2)) fm = a2;
-        else fm = null;
-        if (fm is { } mask)
+        if (TryGetObject(ss, "finalMask", out var camelCaseMask)) finalMask = camelCaseMask;
+        else if (TryGetObject(ss, "finalmask", out var lowerCaseMask)) finalMask = lowerCaseMask;
+        else finalMask = null;
+        if (finalMask is { } mask)
         {
             if (TryGetObject(mask, "quicParams", out var qp))
             {
@@ -256,10 +256,10 @@ public static class XrayJsonSubscriptionParser
             // The first "salamander" entry (case-sensitive) that has a settings object ends the
             // search, even when its password is empty.
             if (TryGetArray(mask, "udp", out var udpArr))
-                foreach (var aud in udpArr.EnumerateArray())
-                    if (GetString(aud, "type") == "salamander" && TryGetObject(aud, "settings", out var setsaud))
+                foreach (var udpMask in udpArr.EnumerateArray())
+                    if (GetString(udpMask, "type") == "salamander" && TryGetObject(udpMask, "settings", out var salamanderSettings))
                     {
-                        salamanderPassword = GetString(setsaud, "password") is { Length: > 0 } p ? p : null;
+                        salamanderPassword = GetString(salamanderSettings, "password") is { Length: > 0 } p ? p : null;
                         break;
                     }
         }

@@ -95,8 +95,8 @@ public static class BypassEntry
         }
 
         var max = ip.AddressFamily == AddressFamily.InterNetworkV6 ? 128 : 32;
-        return int.TryParse(e[(slash + 1)..], System.Globalization.NumberStyles.None,
-                   System.Globalization.CultureInfo.InvariantCulture, out var bits)
+        return int.TryParse(e[(slash + 1)..], NumberStyles.None,
+                   CultureInfo.InvariantCulture, out var bits)
                && bits <= max;
     }
 
@@ -168,13 +168,13 @@ public static class BypassEntry
     internal static bool IsRe2Regex(string pattern) =>
         pattern.Length > 0
         && pattern.Length <= 1000
-        && RestIsRe2Regex(pattern);
+        && ScanAndTryCompile(pattern);
 
     /// <summary>
     /// The pattern must pass two stages: a scan limited to a narrow syntax subset, then a trial
     /// .NET compile.
     /// </summary>
-    private static bool RestIsRe2Regex(string p)
+    private static bool ScanAndTryCompile(string p)
     {
         // depth counts open groups and must be back to zero at the end.
         var depth = 0;
@@ -633,15 +633,15 @@ public static class BypassEntry
     /// </summary>
     internal static int ReadNumber(string s, ref int k)
     {
-        var s0 = k;
+        var start = k;
         // The four-digit cap keeps int.Parse within int range. Callers reject anything above 255
         // anyway.
-        while (k < s.Length && char.IsAsciiDigit(s[k]) && k - s0 < 4)
+        while (k < s.Length && char.IsAsciiDigit(s[k]) && k - start < 4)
         {
             k++;
         }
 
-        return k == s0 ? -1 : int.Parse(s[s0..k], System.Globalization.CultureInfo.InvariantCulture);
+        return k == start ? -1 : int.Parse(s[start..k], CultureInfo.InvariantCulture);
     }
 
     /// <summary>

@@ -1,7 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using BelneVik.Core.Xray;
-
 namespace BelneVik.Core.Vpn;
 
 /// <summary>Режим маршрутизации трафика.</summary>

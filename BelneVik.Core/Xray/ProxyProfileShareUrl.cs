@@ -264,9 +264,9 @@ public static class ProxyProfileShareUrl
             {
                 q.Add(("pinnedPeerCertSha256", string.Join(",", pinned)));
             }
-            if (t.VerifyPeerCertByName is { Count: > 0 } vpcbn)
+            if (t.VerifyPeerCertByName is { Count: > 0 } names)
             {
-                q.Add(("verifyPeerCertByName", string.Join(",", vpcbn)));
+                q.Add(("verifyPeerCertByName", string.Join(",", names)));
             }
         }
 

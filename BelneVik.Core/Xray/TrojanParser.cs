@@ -29,7 +29,7 @@ public sealed record TrojanProfile(
     /// xray transport token (<c>tcp</c>, <c>ws</c>, <c>xhttp</c>, ...) of the profile's stream
     /// settings, in its canonical spelling.
     /// </summary>
-    public string? TransportRaw => global::BelneVik.Core.Xray.TransportParser.ToRaw(StreamSettings.Network);
+    public string? TransportRaw => TransportParser.ToRaw(StreamSettings.Network);
 }
 
 /// <summary>

@@ -80,18 +80,18 @@ public static class VlessParser
 
         // Only the first '?' splits the fragment, and the tag is unescaped after the split. E.g.
         // "Node?serverDescription=x" gives tag "Node" and embedded query "serverDescription=x".
-        var hashIndex = fragment.IndexOf('?');
+        var queryStart = fragment.IndexOf('?');
         string fragTag;
         string embeddedQuery;
-        if (hashIndex < 0)
+        if (queryStart < 0)
         {
             fragTag = fragment;
             embeddedQuery = string.Empty;
         }
         else
         {
-            fragTag = fragment[..hashIndex];
-            embeddedQuery = fragment[(hashIndex + 1)..];
+            fragTag = fragment[..queryStart];
+            embeddedQuery = fragment[(queryStart + 1)..];
         }
 
         string? tag = null;
@@ -108,10 +108,10 @@ public static class VlessParser
         string? description = null;
         if (fragmentQuery.TryGetValue("serverDescription", out var serverDescriptionEncoded))
         {
-            var coded = DecodeBase64Utf8(serverDescriptionEncoded);
-            if (!string.IsNullOrWhiteSpace(coded))
+            var decoded = DecodeBase64Utf8(serverDescriptionEncoded);
+            if (!string.IsNullOrWhiteSpace(decoded))
             {
-                description = coded;
+                description = decoded;
             }
         }
 
@@ -195,16 +195,16 @@ public static class VlessParser
         WsSettings? ws = null;
         if (transport == Transport.Ws)
         {
-            var coded = HeaderMapCodec.Decode(ShareUrlQuery.GetOrNull(query, "headers"));
+            var decodedHeaders = HeaderMapCodec.Decode(ShareUrlQuery.GetOrNull(query, "headers"));
             // An empty host= counts as absent and falls back to a host from the decoded headers.
-            var hostKey = query.TryGetValue("host", out var hostRaw) && hostRaw.Length > 0
+            var wsHost = query.TryGetValue("host", out var hostRaw) && hostRaw.Length > 0
                 ? hostRaw
-                : coded.Host;
+                : decodedHeaders.Host;
 
             ws = new WsSettings(
-                Host: hostKey,
+                Host: wsHost,
                 Path: GetOrDefault(query, "path", "/"),
-                Headers: coded.Headers,
+                Headers: decodedHeaders.Headers,
                 HeartbeatPeriodSeconds: StreamSettingsFromQuery.ParseInt(ShareUrlQuery.GetOrNull(query, "heartbeatPeriod")));
         }
 

@@ -41,8 +41,7 @@ public static class VmessParser
     private static VmessProfile ParseV2RayN(string originalUri, string b64)
     {
         // Whitespace goes first so the padding count below counts only base64 characters.
-        var stripped = new string(System.Linq.Enumerable.ToArray(
-            System.Linq.Enumerable.Where((IEnumerable<char>)b64, (char c) => !char.IsWhiteSpace(c))));
+        var stripped = new string(b64.Where(c => !char.IsWhiteSpace(c)).ToArray());
         // Maps the URL-safe alphabet onto the standard one that FromBase64String expects.
         var urlSafeNormalized = stripped.Replace('-', '+').Replace('_', '/');
         // Pads to a multiple of four: length 10 gets (4 - 2) % 4 = 2 '=', length 12 gets none. A
@@ -149,35 +148,34 @@ public static class VmessParser
             {
                 // "extra" may be an object or a JSON-encoded string; an object is
                 // re-serialized so the canonical value stays a string.
-                JsonElement extraElem = default;
-                string extra1;
-                if (root.TryGetProperty("extra", out extraElem))
+                string extra;
+                if (root.TryGetProperty("extra", out var extraElem))
                 {
                     switch (extraElem.ValueKind)
                     {
                         case JsonValueKind.Object:
-                            extra1 = extraElem.GetRawText();
+                            extra = extraElem.GetRawText();
                             break;
                         case JsonValueKind.String:
                             var s = extraElem.GetString();
                             // An empty extra string is stored as null, the same as an absent one.
-                            extra1 = (s != null && s.Length > 0) ? s : null;
+                            extra = (s != null && s.Length > 0) ? s : null;
                             break;
                         default:
-                            extra1 = null;
+                            extra = null;
                             break;
                     }
                 }
                 else
                 {
-                    extra1 = null;
+                    extra = null;
                 }
 
                 xhttp = new XhttpSettings(
                     string.IsNullOrEmpty(host) ? null : host,
                     path,
                     NonEmpty(JStr(root, "mode"), "auto"),
-                    extra1);
+                    extra);
             }
 
             // Network settings ride ONLY under the matching network discriminator.

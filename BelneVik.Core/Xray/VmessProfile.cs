@@ -22,7 +22,6 @@ public sealed record VmessProfile(
     string Description = null,
     string OriginalUri = null) : IProxyProfile
 {
-#pragma warning disable CS1591 // auto-generated record members carry no ad-hoc-module documentation wording
     /// <summary>Logical endpoint identity (uuid@address:port) for dedup and selection.</summary>
     public string StableKey => $"{Uuid}@{Address}:{Port}";
 
@@ -37,5 +36,4 @@ public sealed record VmessProfile(
     /// produced the profile.
     /// </summary>
     public string TransportRaw => TransportParser.ToRaw(StreamSettings.Network);
-#pragma warning restore CS1591
 }

@@ -277,22 +277,22 @@ public static class XrayConfigBuilder
         var quic = new JsonObject();
         if (hasBrutal || hasHop)
         {
-            var params_ = new JsonObject();
+            var quicParams = new JsonObject();
             if (hasBrutal)
             {
-                params_["congestion"] = "brutal";
+                quicParams["congestion"] = "brutal";
                 // Rates are written as decimal strings, not JSON numbers.
-                if (up.HasValue) params_["brutalUp"] = up.Value.ToString();
-                if (down.HasValue) params_["brutalDown"] = down.Value.ToString();
+                if (up.HasValue) quicParams["brutalUp"] = up.Value.ToString();
+                if (down.HasValue) quicParams["brutalDown"] = down.Value.ToString();
             }
             if (hasHop)
             {
                 var udpHop = new JsonObject { ["portList"] = p.HopPorts };
                 if (p.HopIntervalSeconds is { } iv)
                     udpHop["interval"] = new JsonObject { ["from"] = iv, ["to"] = iv };
-                params_["udpHop"] = udpHop;
+                quicParams["udpHop"] = udpHop;
             }
-            quic["quicParams"] = params_;
+            quic["quicParams"] = quicParams;
         }
         if (hasObfs)
         {

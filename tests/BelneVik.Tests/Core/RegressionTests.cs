@@ -7,7 +7,7 @@ using BelneVik.Core.Xray;
 namespace BelneVik.Tests.Core;
 
 /// <summary>Writers and parsers on real-shaped input that once gave wrong results.</summary>
-public class SlipTests
+public class RegressionTests
 {
     [Fact]
     public void Shadowsocks_PasswordWhoseBase64HoldsASlash_RoundTrips()
