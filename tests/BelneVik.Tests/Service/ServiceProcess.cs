@@ -33,7 +33,7 @@ internal sealed class ServiceProcess : IAsyncDisposable
 
     public static async Task<ServiceProcess> StartAsync()
     {
-        var dll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "BelneVik.Tests"), "002_BelneVikService"), "BelneVik.Service.dll");
+        var dll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "BelneVik.Tests"), "BelneVik.Service"), "BelneVik.Service.dll");
         var psi = new ProcessStartInfo("dotnet", $"\"{dll}\"") { UseShellExecute = false, RedirectStandardOutput = true };
         psi.Environment["PATH"] = Path.Combine(Root, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
         var svc = new ServiceProcess(Process.Start(psi)!);
