@@ -9,7 +9,7 @@ namespace BelneVik.Service.Diag;
 /// <c>FileLog.Write</c>. We do NOT use Microsoft.Extensions.Logging.File (extra
 /// NuGet package + opinionated formatting); this is a one-screen implementation.
 /// </summary>
-public sealed class FileLoggerProvider : ILoggerProvider, IDisposable
+public sealed class FileLoggerProvider : ILoggerProvider
 {
     /// <summary>
     /// A new logger is made for every call. All of them write to the same "service" log.

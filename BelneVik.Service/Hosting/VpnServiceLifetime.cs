@@ -51,8 +51,7 @@ internal sealed class VpnServiceLifetime : WindowsServiceLifetime
         base.OnSessionChange(changeDescription);
 
         // Only a logoff can leave the machine without a signed-in user.
-        const SessionChangeReason Logoff = SessionChangeReason.SessionLogoff;
-        if (changeDescription.Reason != Logoff) return;
+        if (changeDescription.Reason != SessionChangeReason.SessionLogoff) return;
 
         // Run the teardown on a fresh task so the session-change handler
         // returns promptly.

@@ -3,6 +3,7 @@ using System.IO.Pipes;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using BelneVik.Core.Diag;
+using BelneVik.Ipc;
 using BelneVik.Ipc.Protocol;
 using BelneVik.Service.Vpn;
 using Microsoft.Extensions.Hosting;
@@ -42,7 +43,7 @@ internal sealed class PipeServerHost : BackgroundService
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         _log.LogInformation("PipeServerHost starting. Pipe name: {Pipe}, protocol v{Ver}.",
-            "BelneVikVpn", 1);
+            IpcConstants.PipeName, IpcConstants.ProtocolVersion);
         _log.LogInformation("Engine binaries: sing-box v{SingBox}, xray v{Xray}.",
             EngineVersions.SingBox(), EngineVersions.Xray());
 
@@ -212,8 +213,6 @@ internal sealed class PipeServerHost : BackgroundService
     /// </summary>
     private NamedPipeServerStream CreatePipe()
     {
-        // This is the operating-system limit on simultaneous instances of this pipe name.
-        int maxInstances = 4;
         var bufferSize = 4096;
 
         // Detect SYSTEM vs dev-mode by checking the service's own token. BCL's
@@ -237,9 +236,9 @@ internal sealed class PipeServerHost : BackgroundService
                 AccessControlType.Allow));
 
             return NamedPipeServerStreamAcl.Create(
-                "BelneVikVpn",
+                IpcConstants.PipeName,
                 PipeDirection.InOut,
-                maxInstances,
+                MaxConcurrentConnections,
                 PipeTransmissionMode.Byte,
                 PipeOptions.Asynchronous,
                 bufferSize,
@@ -248,9 +247,9 @@ internal sealed class PipeServerHost : BackgroundService
         }
 
         return new NamedPipeServerStream(
-            "BelneVikVpn",
+            IpcConstants.PipeName,
             PipeDirection.InOut,
-            maxInstances,
+            MaxConcurrentConnections,
             PipeTransmissionMode.Byte,
             PipeOptions.Asynchronous,
             bufferSize,

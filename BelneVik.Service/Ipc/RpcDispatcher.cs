@@ -2,6 +2,7 @@ using System.Reflection;
 using System.Text.Json;
 using BelneVik.Core.Device;
 using BelneVik.Core.Diag;
+using BelneVik.Ipc;
 using BelneVik.Ipc.Protocol;
 using static BelneVik.Ipc.Protocol.Payloads;
 using BelneVik.Service.Vpn;
@@ -71,14 +72,14 @@ internal sealed class RpcDispatcher
             // params, -32603 for an internal error. -32001 is a code chosen by this service.
             return req.Method switch
             {
-                "ping" => HandlePing(id, req.Params),
-                "get_hwid" => HandleGetHwid(id),
-                "connect" => await HandleConnectAsync(id, req.Params, ct).ConfigureAwait(false),
-                "disconnect" => await HandleDisconnectAsync(id, ct).ConfigureAwait(false),
-                "switch_server" => await HandleSwitchServerAsync(id, req.Params, ct).ConfigureAwait(false),
-                "get_vpn_state" => HandleGetVpnState(id),
-                "set_lockdown" => await HandleSetLockdownAsync(id, req.Params, ct).ConfigureAwait(false),
-                "shutdown_service" => await HandleShutdownAsync(id, ct).ConfigureAwait(false),
+                IpcConstants.Methods.Ping => HandlePing(id, req.Params),
+                IpcConstants.Methods.GetHwid => HandleGetHwid(id),
+                IpcConstants.Methods.Connect => await HandleConnectAsync(id, req.Params, ct).ConfigureAwait(false),
+                IpcConstants.Methods.Disconnect => await HandleDisconnectAsync(id, ct).ConfigureAwait(false),
+                IpcConstants.Methods.SwitchServer => await HandleSwitchServerAsync(id, req.Params, ct).ConfigureAwait(false),
+                IpcConstants.Methods.GetVpnState => HandleGetVpnState(id),
+                IpcConstants.Methods.SetLockdown => await HandleSetLockdownAsync(id, req.Params, ct).ConfigureAwait(false),
+                IpcConstants.Methods.ShutdownService => await HandleShutdownAsync(id, ct).ConfigureAwait(false),
                 _ => RpcCodec.Err(id, -32601, $"Unknown method: {req.Method}"),
             };
         }
@@ -110,7 +111,7 @@ internal sealed class RpcDispatcher
         {
             Nonce = nonce ?? string.Empty,
             Ts = DateTime.UtcNow.ToString("O"),
-            ProtocolVersion = 1,
+            ProtocolVersion = IpcConstants.ProtocolVersion,
         });
     }
 
@@ -213,7 +214,7 @@ internal sealed class RpcDispatcher
             _lifetime.StopApplication();
         });
         // The handler completes at once; shutdown continues in the background task.
-        return await Task.FromResult(response).ConfigureAwait(false);
+        return response;
     }
 
     // --------------------------- param extraction ---------------------------
@@ -230,7 +231,7 @@ internal sealed class RpcDispatcher
         if (el.ValueKind != JsonValueKind.Array) return null;
         // Non-string and blank entries are dropped. Example: ["a", 3, " "] gives ["a"], and [3]
         // gives null rather than an empty array.
-        var list = new System.Collections.Generic.List<string>(el.GetArrayLength());
+        var list = new List<string>(el.GetArrayLength());
         foreach (var item in el.EnumerateArray())
         {
             if (item.ValueKind != JsonValueKind.String) continue;
@@ -278,7 +279,7 @@ internal sealed class RpcDispatcher
     /// payload is internally consistent.
     /// </summary>
     public static RpcMessage BuildStateChangedNotification(VpnStateSnapshot s)
-        => RpcCodec.Notification("state_changed", new VpnStateNotification
+        => RpcCodec.Notification(IpcConstants.Notifications.StateChanged, new VpnStateNotification
         {
             State = s.State.ToString(),
             CurrentUri = s.CurrentUri,

@@ -16,7 +16,7 @@ namespace BelneVik.Service.SingBox;
 /// </summary>
 internal sealed class SingBoxRunner : IAsyncDisposable
 {
-    public const string AdapterName = "BelneVik";
+    public const string AdapterName = SingBoxConfigBuilder.TunInterfaceName;
 
     private readonly ILogger<SingBoxRunner> _log;
     private readonly ChildProcessRunner     _proc;
@@ -60,16 +60,16 @@ internal sealed class SingBoxRunner : IAsyncDisposable
         // the generated rules rather than failing startup.
         GeoAssets.EnsureDir();
         bool hasGeoIp   = GeoAssets.GeoIpPresent;
-        bool hasGeositeExt = GeoAssets.GeoSitePresent;
+        bool hasGeoSite = GeoAssets.GeoSitePresent;
         if (RoutingModes.RequiresGeoData(routingMode) && !hasGeoIp)
         {
             _log.LogWarning("Routing mode {Mode} needs {File} in {Dir}; not found → using All-VPN.",
-                routingMode, "geoip-ru.srs", GeoAssets.DefaultDir);
+                routingMode, GeoAssets.GeoIpFile, GeoAssets.DefaultDir);
         }
 
         string config = SingBoxConfigBuilder.ForProfile(
             profile, xrayBridge, dnsEndpoint,
-            routingMode, hasGeoIp, hasGeositeExt,
+            routingMode, hasGeoIp, hasGeoSite,
             splitBypassDomains, splitBypassIps, splitBypassApps,
             routingInXray, xrayExePath,
             onNote: n => _log.LogWarning("  · ваши сайты: {Note}", n));

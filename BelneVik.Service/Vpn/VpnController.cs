@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using BelneVik.Core.SingBox;
 using BelneVik.Core.Xray;
 using BelneVik.Service.Wfp;
 using BelneVik.Service.Xray;
@@ -67,7 +68,7 @@ internal sealed class VpnController : IAsyncDisposable
     /// Connect to a share URI (the protocol is resolved by
     /// <see cref="ShareUrlParser"/>).
     /// </summary>
-    public async Task ConnectAsync(string vlessUri, TunnelOptions? options = null, CancellationToken ct = default)
+    public async Task ConnectAsync(string uri, TunnelOptions? options = null, CancellationToken ct = default)
     {
         // A user-driven action supersedes any pending background auto-reconnect.
         var supersedesRetry = CancelAutoReconnect();
@@ -84,7 +85,7 @@ internal sealed class VpnController : IAsyncDisposable
 
             _autoReconnectAttempt = 0;
             _currentOptions = options ?? TunnelOptions.Default;
-            await InternalConnectAsync(vlessUri, ct).ConfigureAwait(false);
+            await InternalConnectAsync(uri, ct).ConfigureAwait(false);
         }
         finally { _gate.Release(); }
     }
@@ -123,7 +124,7 @@ internal sealed class VpnController : IAsyncDisposable
     }
 
     /// <summary>Switch from current connection to a new one without an explicit Disconnect.</summary>
-    public async Task SwitchServerAsync(string newVlessUri, TunnelOptions? options = null, CancellationToken ct = default)
+    public async Task SwitchServerAsync(string newUri, TunnelOptions? options = null, CancellationToken ct = default)
     {
         // Explicit server switch wins over background auto-reconnect.
         var supersedesRetry = CancelAutoReconnect();
@@ -138,7 +139,7 @@ internal sealed class VpnController : IAsyncDisposable
             // path with its Error handling is used.
             if (_state is VpnState.Disconnected or VpnState.Error)
             {
-                await InternalConnectAsync(newVlessUri, ct).ConfigureAwait(false);
+                await InternalConnectAsync(newUri, ct).ConfigureAwait(false);
                 return;
             }
 
@@ -152,7 +153,7 @@ internal sealed class VpnController : IAsyncDisposable
             // want traffic to keep being blocked during the reconnect window).
             await InternalDisconnectAsync(VpnState.Connecting, ct).ConfigureAwait(false);
             // A failed start ends in Error, as a failed connect does.
-            await InternalConnectAsync(newVlessUri, ct).ConfigureAwait(false);
+            await InternalConnectAsync(newUri, ct).ConfigureAwait(false);
         }
         finally { _gate.Release(); }
     }
@@ -255,7 +256,7 @@ internal sealed class VpnController : IAsyncDisposable
             try
             {
                 var permits = BuildKillSwitchPermits();
-                _killSwitch.Apply(permits, tunAdapterAlias: "BelneVik");
+                _killSwitch.Apply(permits, tunAdapterAlias: SingBoxConfigBuilder.TunInterfaceName);
                 _log.LogInformation("  ✓ kill switch engaged (permits: {N})", permits.Count);
             }
             catch (Exception ex)
@@ -299,7 +300,7 @@ internal sealed class VpnController : IAsyncDisposable
         // sing-box.exe
         try
         {
-            permits.Add(BelneVik.Core.SingBox.SingBoxBinariesLocator.ResolveSingBoxPath());
+            permits.Add(SingBoxBinariesLocator.ResolveSingBoxPath());
         }
         catch (Exception ex)
         {
@@ -343,7 +344,7 @@ internal sealed class VpnController : IAsyncDisposable
         try
         {
             var cleanup = new TunNetworkConfigurator(_loggerFactory.CreateLogger<TunNetworkConfigurator>());
-            await cleanup.CleanupStaleRoutesAsync(adapterName: "BelneVik", CancellationToken.None).ConfigureAwait(false);
+            await cleanup.CleanupStaleRoutesAsync(adapterName: SingBoxConfigBuilder.TunInterfaceName, CancellationToken.None).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -398,7 +399,7 @@ internal sealed class VpnController : IAsyncDisposable
                     {
                         try
                         {
-                            _killSwitch.Apply(BuildKillSwitchPermits(), tunAdapterAlias: "BelneVik");
+                            _killSwitch.Apply(BuildKillSwitchPermits(), tunAdapterAlias: SingBoxConfigBuilder.TunInterfaceName);
                         }
                         catch (Exception ex) { _log.LogError(ex, "Lockdown full-engage (connected) failed."); }
                     }

@@ -340,51 +340,44 @@ internal sealed class KillSwitch : IDisposable
         nint providerKeyBlob = AllocPinnedGuid(ProviderKey);
 
         nint conditionsPtr = nint.Zero;
-        try
+        // An empty array leaves filterCondition null with a count of zero.
+        if (conditions.Length > 0)
         {
-            // An empty array leaves filterCondition null with a count of zero.
-            if (conditions.Length > 0)
-            {
-                int stride = Marshal.SizeOf<WfpNative.FWPM_FILTER_CONDITION0>();
-                // One contiguous array; condition i sits at i × stride.
-                conditionsPtr = Marshal.AllocHGlobal(stride * conditions.Length);
-                _heapAllocations.Add(conditionsPtr);
-                // fDeleteOld is false because the buffer is freshly allocated and holds no earlier
-                // structure to release.
-                for (int i = 0; i < conditions.Length; i++)
-                    Marshal.StructureToPtr(conditions[i], conditionsPtr + i * stride, false);
-            }
-
-            // A fresh filterKey per call means re-applying never collides with keys from an
-            // earlier session.
-            var filter = new WfpNative.FWPM_FILTER0
-            {
-                filterKey = Guid.NewGuid(),
-                displayData = new WfpNative.FWPM_DISPLAY_DATA0
-                {
-                    name = $"BelneVik {nameSuffix} ({(layer == WfpNative.FWPM_LAYER_ALE_AUTH_CONNECT_V4 ? "v4" : "v6")})",
-                    description = $"Kill switch — {nameSuffix}.",
-                },
-                providerKey = providerKeyBlob,
-                layerKey = layer,
-                subLayerKey = SubLayerKey,
-                weight = new WfpNative.FWP_VALUE0 { type = WfpNative.FWP_EMPTY },
-                numFilterConditions = (uint)conditions.Length,
-                filterCondition = conditionsPtr,
-                action = new WfpNative.FWPM_ACTION0
-                {
-                    type = action,
-                },
-            };
-
-            uint rc = WfpNative.FwpmFilterAdd0(engine, in filter, nint.Zero, out ulong _);
-            if (rc != WfpNative.ERROR_SUCCESS)
-                throw new WfpException($"FwpmFilterAdd0 ({nameSuffix})", rc);
+            int stride = Marshal.SizeOf<WfpNative.FWPM_FILTER_CONDITION0>();
+            // One contiguous array; condition i sits at i × stride.
+            conditionsPtr = Marshal.AllocHGlobal(stride * conditions.Length);
+            _heapAllocations.Add(conditionsPtr);
+            // fDeleteOld is false because the buffer is freshly allocated and holds no earlier
+            // structure to release.
+            for (int i = 0; i < conditions.Length; i++)
+                Marshal.StructureToPtr(conditions[i], conditionsPtr + i * stride, false);
         }
-        catch
+
+        // A fresh filterKey per call means re-applying never collides with keys from an
+        // earlier session.
+        var filter = new WfpNative.FWPM_FILTER0
         {
-            throw;
-        }
+            filterKey = Guid.NewGuid(),
+            displayData = new WfpNative.FWPM_DISPLAY_DATA0
+            {
+                name = $"BelneVik {nameSuffix} ({(layer == WfpNative.FWPM_LAYER_ALE_AUTH_CONNECT_V4 ? "v4" : "v6")})",
+                description = $"Kill switch — {nameSuffix}.",
+            },
+            providerKey = providerKeyBlob,
+            layerKey = layer,
+            subLayerKey = SubLayerKey,
+            weight = new WfpNative.FWP_VALUE0 { type = WfpNative.FWP_EMPTY },
+            numFilterConditions = (uint)conditions.Length,
+            filterCondition = conditionsPtr,
+            action = new WfpNative.FWPM_ACTION0
+            {
+                type = action,
+            },
+        };
+
+        uint rc = WfpNative.FwpmFilterAdd0(engine, in filter, nint.Zero, out ulong _);
+        if (rc != WfpNative.ERROR_SUCCESS)
+            throw new WfpException($"FwpmFilterAdd0 ({nameSuffix})", rc);
     }
 
     private nint AllocPinnedGuid(Guid g)

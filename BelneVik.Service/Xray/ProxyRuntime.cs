@@ -1,4 +1,3 @@
-using System.Net.Sockets;
 using Microsoft.Extensions.Logging;
 using BelneVik.Core.Xray;
 using BelneVik.Core.Diag;
@@ -32,7 +31,7 @@ internal sealed class ProxyRuntime : IAsyncDisposable
     /// <summary>
     /// The same name is used to remove a stale adapter and to apply routes.
     /// </summary>
-    private const string AdapterName = "BelneVik";
+    private const string AdapterName = SingBoxConfigBuilder.TunInterfaceName;
 
     private readonly ILoggerFactory _loggerFactory;
     private readonly ILogger<ProxyRuntime> _log;
@@ -453,7 +452,7 @@ internal static class RuntimeConfigFile
 {
     public static string Write(string filePrefix, string json)
     {
-        var dir = BelneVik.Core.Diag.FileLog.ConfigDumpDirectory;
+        var dir = FileLog.ConfigDumpDirectory;
         // This is a no-op when the directory already exists.
         Directory.CreateDirectory(dir);
         // Timestamped file name so each session's runtime config is kept for diagnosis.
