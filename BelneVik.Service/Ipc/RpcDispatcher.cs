@@ -80,21 +80,21 @@ internal sealed class RpcDispatcher
                 IpcConstants.Methods.GetVpnState => HandleGetVpnState(id),
                 IpcConstants.Methods.SetLockdown => await HandleSetLockdownAsync(id, req.Params, ct).ConfigureAwait(false),
                 IpcConstants.Methods.ShutdownService => await HandleShutdownAsync(id, ct).ConfigureAwait(false),
-                _ => RpcCodec.Err(id, -32601, $"Unknown method: {req.Method}"),
+                _ => RpcCodec.Err(id, RpcError.Codes.MethodNotFound, $"Unknown method: {req.Method}"),
             };
         }
         catch (InvalidOperationException inv)
         {
             // InvalidOperationException from the tunnel controller is surfaced
             // as a structured domain error rather than a generic internal one.
-            return RpcCodec.Err(id, -32001, inv.Message);
+            return RpcCodec.Err(id, RpcError.Codes.VpnAlreadyRunning, inv.Message);
         }
         catch (Exception ex)
         {
             // This handler must stay after the InvalidOperationException one, or tunnel-controller
             // errors would be reported here as internal errors.
             _log.LogError(ex, "Handler for {Method} threw.", req.Method);
-            return RpcCodec.Err(id, -32603, $"{ex.GetType().Name}: {ex.Message}");
+            return RpcCodec.Err(id, RpcError.Codes.InternalError, $"{ex.GetType().Name}: {ex.Message}");
         }
     }
 
@@ -138,7 +138,7 @@ internal sealed class RpcDispatcher
         // A blank or whitespace-only uri is rejected before the options are parsed, so the
         // controller never receives it.
         if (string.IsNullOrWhiteSpace(uri))
-            return RpcCodec.Err(id, -32602, "Missing 'uri' parameter.");
+            return RpcCodec.Err(id, RpcError.Codes.InvalidParams, "Missing 'uri' parameter.");
 
         var opts = ParseTunnelOptions(@params);
         // The snapshot is taken after the await, so the reply shows the state as it was when
@@ -157,7 +157,7 @@ internal sealed class RpcDispatcher
     {
         var uri = ExtractStringParam(@params, "uri");
         if (string.IsNullOrWhiteSpace(uri))
-            return RpcCodec.Err(id, -32602, "Missing 'uri' parameter.");
+            return RpcCodec.Err(id, RpcError.Codes.InvalidParams, "Missing 'uri' parameter.");
 
         var opts = ParseTunnelOptions(@params);
         await _vpn.SwitchServerAsync(uri, opts, ct).ConfigureAwait(false);
