@@ -10,7 +10,7 @@ namespace BelneVik.App.Deeplink
     /// </summary>
     public static class IxrenixProtocolRegistration
     {
-        private const string Scheme = "ixrenix";
+        private const string Scheme = Core.Brand.Brand.DeeplinkScheme;
 
         public static void RegisterCurrentExe()
         {
@@ -20,7 +20,7 @@ namespace BelneVik.App.Deeplink
                 if (string.IsNullOrEmpty(path)) return;
 
                 using var root = Registry.CurrentUser.CreateSubKey(@"Software\Classes\" + Scheme);
-                root.SetValue(string.Empty, $"URL:BelneVik Protocol");
+                root.SetValue(string.Empty, "URL:BelneVik Protocol");
                 // An empty "URL Protocol" value is what makes the shell treat this key as a link
                 // scheme rather than a file type.
                 root.SetValue("URL Protocol", string.Empty);

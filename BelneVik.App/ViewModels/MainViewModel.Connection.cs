@@ -14,6 +14,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BelneVik.App.Ipc;
 using BelneVik.App.Services;
+using BelneVik.Core.Devices;
 using BelneVik.Core.Diag;
 using BelneVik.Core.Ping;
 using BelneVik.Core.Subscription;
@@ -469,7 +470,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     private void InitDevices()
     {
-        _devicesRepo = new BelneVik.Core.Devices.DevicesRepository(_repo.Api);
+        _devicesRepo = new DevicesRepository(_repo.Api);
 
         RefreshDevicesCommand = new AsyncRelayCommand(() =>
         {
@@ -573,16 +574,16 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
-    private void ApplyDevicesState(BelneVik.Core.Devices.DevicesRepository.DevicesState state)
+    private void ApplyDevicesState(DevicesRepository.DevicesState state)
     {
         switch (state)
         {
-            case BelneVik.Core.Devices.DevicesRepository.DevicesState.NoAuth:
+            case DevicesRepository.DevicesState.NoAuth:
                 Devices.Clear();
                 DevicesLimitText = string.Empty;
                 DevicesNote = "Не авторизовано. Войдите через бота.";
                 break;
-            case BelneVik.Core.Devices.DevicesRepository.DevicesState.Loaded loaded:
+            case DevicesRepository.DevicesState.Loaded loaded:
                 Devices.Clear();
                 var selfHwid = _fingerprint.Hwid;
                 foreach (var d in loaded.Devices)
@@ -597,7 +598,7 @@ public sealed partial class MainViewModel : ObservableObject
                     : string.Empty;
                 break;
             // Failed only updates the note; the previously shown list stays.
-            case BelneVik.Core.Devices.DevicesRepository.DevicesState.Failed failed:
+            case DevicesRepository.DevicesState.Failed failed:
                 DevicesNote = failed.Message;
                 break;
         }

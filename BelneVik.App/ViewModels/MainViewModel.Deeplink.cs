@@ -7,6 +7,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BelneVik.App.Services;
 using BelneVik.Core;
+using BelneVik.Core.Deeplink;
 using BelneVik.Core.Diag;
 using BelneVik.Core.Geo;
 using BelneVik.Core.Ping;
@@ -26,13 +27,13 @@ public sealed partial class MainViewModel : ObservableObject
     {
         // Only the redacted form of the link is logged, because an auth link carries the token
         // itself.
-        var action = Core.Deeplink.DeeplinkResolver.Resolve(rawUri);
+        var action = DeeplinkResolver.Resolve(rawUri);
         FileLog.Write("app", "INFO",
             $"deeplink resolved: {action?.GetType().Name ?? "unrecognised"} " +
-            $"({Core.Deeplink.DeeplinkResolver.Redact(rawUri)})");
+            $"({DeeplinkResolver.Redact(rawUri)})");
         switch (action)
         {
-            case Core.Deeplink.DeeplinkAction.Auth auth:
+            case DeeplinkAction.Auth auth:
                 if (_tokenStore.TrySave(auth.Token, out var err))
                 {
                     // Sign-in state is set before the refreshes are awaited, so the signed-in
@@ -53,9 +54,9 @@ public sealed partial class MainViewModel : ObservableObject
                     FileLog.Write("app", "WARN", $"deeplink auth rejected: {err}");
                 }
                 break;
-            case Core.Deeplink.DeeplinkAction.Import import:
+            case DeeplinkAction.Import import:
                 // Import links are logged redacted as well.
-                FileLog.Write("app", "INFO", $"deeplink import received ({Core.Deeplink.DeeplinkResolver.Redact(import.Url)})");
+                FileLog.Write("app", "INFO", $"deeplink import received ({DeeplinkResolver.Redact(import.Url)})");
                 await HandleImportDeeplinkAsync(import.Url);
                 break;
             // Also reached when Resolve returns null.

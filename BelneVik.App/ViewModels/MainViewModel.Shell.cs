@@ -11,6 +11,7 @@ using CommunityToolkit.Mvvm.Input;
 using BelneVik.App.Settings;
 using BelneVik.App.Theme;
 using BelneVik.Core.Diag;
+using BelneVik.Core.Net;
 using BelneVik.Core.Vpn;
 using static BelneVik.Ipc.Protocol.Payloads;
 using Microsoft.Win32;
@@ -215,7 +216,7 @@ public sealed partial class MainViewModel : ObservableObject
         IsGeoDataPresent = GeoAssets.GeoIpPresent;
     }
 
-    private async System.Threading.Tasks.Task RunConnectionCheckAsync()
+    private async Task RunConnectionCheckAsync()
     {
         // The guard and the flag back up the command's CanExecute for direct calls.
         // NotifyCanExecuteChanged is needed because the predicate reads this flag.
@@ -226,7 +227,7 @@ public sealed partial class MainViewModel : ObservableObject
         try
         {
             // The self-test is told whether the VPN is currently connected.
-            var result = await BelneVik.Core.Net.ConnectionCheck.RunAsync(VpnState == "Connected");
+            var result = await ConnectionCheck.RunAsync(VpnState == "Connected");
             ConnectionCheckReport = result.Summary;
             FileLog.Write("app", "INFO", "connection self-test completed.");
         }
@@ -243,7 +244,7 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>Downloads the geo files. Single-flight.</summary>
-    private async System.Threading.Tasks.Task DownloadGeoFilesAsync()
+    private async Task DownloadGeoFilesAsync()
     {
         // Single-flight: a second call while a download runs returns without touching the status.
         if (IsGeoDownloadInFlight) return;
@@ -290,7 +291,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// and pushes it to the service. On success the saved snapshot advances; when the
     /// service is unreachable the persisted value reverts and a toast explains why.
     /// </summary>
-    private async System.Threading.Tasks.Task SaveLockdownAsync()
+    private async Task SaveLockdownAsync()
     {
         if (!CanSaveLockdown) return;
         IsLockdownSaving = true;
@@ -331,7 +332,7 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>Asks the service to clear lockdown firewall rules. Best-effort.</summary>
-    private async System.Threading.Tasks.Task ReleaseLockdownBestEffortAsync()
+    private async Task ReleaseLockdownBestEffortAsync()
     {
         // On success nothing is shown. On failure only a toast appears; persisted settings are not
         // changed here.
@@ -344,7 +345,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// pipe. Only attempted when the service is connected; returns false when the
     /// service is unreachable or rejects the call.
     /// </summary>
-    private async System.Threading.Tasks.Task<bool> PushLockdownAsync(bool enabled)
+    private async Task<bool> PushLockdownAsync(bool enabled)
     {
         // Without a service connection no request is sent, and false makes the caller roll back or
         // warn.
@@ -446,11 +447,11 @@ public sealed partial class MainViewModel : ObservableObject
         }));
     }
 
-    private async System.Threading.Tasks.Task ReconnectAfterNetworkChangeAsync()
+    private async Task ReconnectAfterNetworkChangeAsync()
     {
         try
         {
-            await System.Threading.Tasks.Task.Delay(800);
+            await Task.Delay(800);
             // The selected server path is preferred and stops here. The URI-based ConnectCommand
             // is the fallback and is not awaited.
             if (SelectedServer != null && ConnectSelectedServerCommand.CanExecute(null))

@@ -72,10 +72,10 @@ namespace BelneVik.App.ViewModels
 
                     try
                     {
-                        var o = await _repo.ImportFromSubscriptionUrlAsync(card.SourceUrl).ConfigureAwait(true);
+                        var cardOutcome = await _repo.ImportFromSubscriptionUrlAsync(card.SourceUrl).ConfigureAwait(true);
                         // Null clears the card's stored error. The discard arm also yields null,
                         // so an outcome of any other type is recorded as a success here.
-                        string? err = o switch
+                        string? err = cardOutcome switch
                         {
                             SubscriptionRepository.ImportOutcome.Imported                               => null,
                             SubscriptionRepository.ImportOutcome.Failed f                               => f.Message,
@@ -417,8 +417,8 @@ namespace BelneVik.App.ViewModels
                     if (!IsHttpUrl(card.SourceUrl)) continue;
                     try
                     {
-                        var o = await _repo.ImportFromSubscriptionUrlAsync(card.SourceUrl).ConfigureAwait(true);
-                        string? msg = o switch
+                        var cardOutcome = await _repo.ImportFromSubscriptionUrlAsync(card.SourceUrl).ConfigureAwait(true);
+                        string? msg = cardOutcome switch
                         {
                             SubscriptionRepository.ImportOutcome.Imported                               => null,
                             SubscriptionRepository.ImportOutcome.Failed f                               => f.Message,

@@ -12,6 +12,7 @@ using CommunityToolkit.Mvvm.Input;
 using BelneVik.App.Settings;
 using BelneVik.Core.Diag;
 using BelneVik.Core.Subscription;
+using BelneVik.Core.Updater;
 using BelneVik.Ipc;
 
 using System.Windows.Threading;
@@ -140,7 +141,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     private void InitUpdates()
     {
-        _updateChecker = new BelneVik.Core.Updater.UpdateChecker(
+        _updateChecker = new UpdateChecker(
             _repo.Api, AppVersion, FileLog.Write);
         // The handler is attached before Start, so a state raised by the first check is not
         // missed.
@@ -166,21 +167,21 @@ public sealed partial class MainViewModel : ObservableObject
         _updateChecker.Start();
     }
 
-    private void OnUpdateStateChanged(BelneVik.Core.Updater.UpdateState s)
+    private void OnUpdateStateChanged(UpdateState s)
     {
         // Marshal onto the UI thread.
         _ui.BeginInvoke(() =>
         {
             switch (s)
             {
-                case BelneVik.Core.Updater.UpdateState.Available a:
+                case UpdateState.Available a:
                     UpdateLatestVersion = a.Latest;
                     UpdateUrl = a.UpdateUrl;
                     UpdateSha256 = a.Sha256;
                     IsUpdateRequired = false;          // fail-open by default: dismissable
                     IsUpdateAvailable = true;
                     break;
-                case BelneVik.Core.Updater.UpdateState.Required r:
+                case UpdateState.Required r:
                     UpdateLatestVersion = r.Latest;
                     UpdateUrl = r.UpdateUrl;
                     UpdateSha256 = r.Sha256;

@@ -23,7 +23,7 @@ namespace BelneVik.App.ViewModels
     {
         private readonly PipeClient _client = new();
         private readonly SecretTokenStore _tokenStore = new();
-        private readonly System.Windows.Threading.Dispatcher _ui;
+        private readonly Dispatcher _ui;
 
         /// <summary>
         /// Holds a ServiceState name as a string. The enablement checks compare it against
@@ -116,28 +116,28 @@ namespace BelneVik.App.ViewModels
             // Matching runs on a lower-cased copy, so "Wintun" and "WINTUN" hit the same branch.
             // The first matching branch wins, so the order of the checks below decides the text
             // the user sees.
-            var e = raw.ToLowerInvariant();
+            var lower = raw.ToLowerInvariant();
 
-            if (e.Contains("reconnecting")) return "Переподключение к серверу…";
-            if (e.Contains("wintun") || e.Contains("tun adapter") || e.Contains("did not come up"))
+            if (lower.Contains("reconnecting")) return "Переподключение к серверу…";
+            if (lower.Contains("wintun") || lower.Contains("tun adapter") || lower.Contains("did not come up"))
                 return "Не удалось поднять сетевой адаптер. Запустите от имени администратора или переустановите приложение.";
-            if (e.Contains("kill switch") || e.Contains("wfp"))
+            if (lower.Contains("kill switch") || lower.Contains("wfp"))
                 return "Не удалось включить блокировку трафика без VPN. Отключите её в настройках или запустите приложение от имени администратора.";
             // "not found" alone is too broad to blame missing program files, so it also needs an
             // engine name or ".exe" in the message.
-            if (e.Contains("not found") && (e.Contains("sing-box") || e.Contains("xray") || e.Contains(".exe")))
+            if (lower.Contains("not found") && (lower.Contains("sing-box") || lower.Contains("xray") || lower.Contains(".exe")))
                 return "Не найден один из файлов программы. Переустановите приложение.";
             // This broad check runs before the timeout check. For example, "dial uri timed out"
             // gets the link-parse text rather than the timeout text.
-            if (e.Contains("parse") || e.Contains("invalid") || e.Contains("argument") || e.Contains("uri"))
+            if (lower.Contains("parse") || lower.Contains("invalid") || lower.Contains("argument") || lower.Contains("uri"))
                 return "Не удалось разобрать ссылку сервера. Обновите подписку и попробуйте снова.";
-            if (e.Contains("timeout") || e.Contains("timed out"))
+            if (lower.Contains("timeout") || lower.Contains("timed out"))
                 return "Превышено время ожидания. Проверьте интернет и доступность сервера.";
             // Must stay above the generic "exited" check, since a give-up message may also say the
             // process exited.
-            if (e.Contains("kept exiting") || e.Contains("gave up"))
+            if (lower.Contains("kept exiting") || lower.Contains("gave up"))
                 return "Сервер недоступен. Возможно, истекла подписка — проверьте её, затем попробуйте другой сервер.";
-            if (e.Contains("exited") || e.Contains("exit code") || e.Contains("unexpected"))
+            if (lower.Contains("exited") || lower.Contains("exit code") || lower.Contains("unexpected"))
                 return "Соединение прервалось. Проверьте интернет и попробуйте снова.";
             // These checks use the original casing. The "RPC " prefix and "0x" are matched
             // ordinally, and "Exception" is matched case-sensitively.
@@ -378,7 +378,7 @@ namespace BelneVik.App.ViewModels
         // Subscriptions and servers
         private SubscriptionRepository? _repo;
         private DeviceFingerprint? _fingerprint;
-        private BelneVik.Core.Subscription.Subscription? _activeSubscription;
+        private Subscription? _activeSubscription;
         private DispatcherTimer? _autoRefreshTimer;
 
         public ObservableCollection<ServerItemVm> Servers { get; } = new();
@@ -499,7 +499,7 @@ namespace BelneVik.App.ViewModels
         {
             // Captures the dispatcher of the constructing thread. The view model must therefore be
             // created on the UI thread, or UI marshalling targets the wrong dispatcher.
-            _ui = System.Windows.Threading.Dispatcher.CurrentDispatcher;
+            _ui = Dispatcher.CurrentDispatcher;
             // Handlers are attached before any connect attempt, so no notification or disconnect
             // event arrives unobserved.
             _client.NotificationReceived += OnNotification;
@@ -515,7 +515,7 @@ namespace BelneVik.App.ViewModels
 
             // Background priority keeps the once-a-second uptime refresh from delaying input or
             // rendering.
-            _uptimeTimer = new DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background)
+            _uptimeTimer = new DispatcherTimer(DispatcherPriority.Background)
             {
                 Interval = TimeSpan.FromSeconds(1),
             };
@@ -545,7 +545,7 @@ namespace BelneVik.App.ViewModels
 
         private void InitServiceWatchdog()
         {
-            _serviceWatchdogTimer = new DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background)
+            _serviceWatchdogTimer = new DispatcherTimer(DispatcherPriority.Background)
             {
                 Interval = WatchdogInterval,
             };
@@ -559,7 +559,7 @@ namespace BelneVik.App.ViewModels
         /// Pings the service while idle. Two consecutive misses mean the link is really gone — reconnect.
         /// Stays silent while busy so deliberate operations don't race it.
         /// </summary>
-        private async System.Threading.Tasks.Task WatchdogPingAsync()
+        private async Task WatchdogPingAsync()
         {
             // Idle while there is no link, so starting the timer before the first pipe connect is
             // harmless. Busy periods are skipped so the ping doesn't interleave with a connect or
@@ -600,10 +600,10 @@ namespace BelneVik.App.ViewModels
         /// <summary>
         /// Reacts to the pipe link dying after the service has come up at least once.
         /// </summary>
-        private async System.Threading.Tasks.Task AutoRecoverServiceAsync()
+        private async Task AutoRecoverServiceAsync()
         {
             // Give the service a moment — it may be mid self-update.
-            await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(3));
+            await Task.Delay(TimeSpan.FromSeconds(3));
             // Recovery is skipped while the app is exiting or installing an update, since the
             // service is expected to be down then.
             if (App.ExitRequested || IsUpdateInstalling) return;
@@ -614,14 +614,14 @@ namespace BelneVik.App.ViewModels
             await ConnectToServiceAsync(elevate: false);
         }
 
-        private System.Threading.Tasks.Task ReconnectServiceAsync() => ConnectToServiceAsync(elevate: false);
+        private Task ReconnectServiceAsync() => ConnectToServiceAsync(elevate: false);
         /// <summary>
         /// The only path that passes elevate: true, unlike the watchdog, auto-recovery and plain
         /// reconnect.
         /// </summary>
-        private System.Threading.Tasks.Task RestartServiceAsync() => ConnectToServiceAsync(elevate: true);
+        private Task RestartServiceAsync() => ConnectToServiceAsync(elevate: true);
 
-        public async System.Threading.Tasks.Task InitializeAsync()
+        public async Task InitializeAsync()
         {
             // The service link comes first: auto-connect returns early without it. The steps run
             // one after another, so auto-connect sees whatever the subscription refresh and device
@@ -632,7 +632,7 @@ namespace BelneVik.App.ViewModels
             await TryAutoConnectOnLaunchAsync();
         }
 
-        private async System.Threading.Tasks.Task TryAutoConnectOnLaunchAsync()
+        private async Task TryAutoConnectOnLaunchAsync()
         {
             try
             {

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using BelneVik.Core.Diag;
 
 namespace BelneVik.App.ViewModels;
 
@@ -51,7 +52,7 @@ public sealed class SubscriptionMetaStore
         }
         catch (Exception ex)
         {
-            BelneVik.Core.Diag.FileLog.Exception("subs", "SubscriptionMetaStore.Save", ex);
+            FileLog.Exception("subs", "SubscriptionMetaStore.Save", ex);
         }
     }
 
