@@ -14,7 +14,7 @@ namespace BelneVik.Core.Net;
 public static class ConnectionCheck
 {
     /// <summary>Имя нашего TUN-адаптера начинается с этого префикса.</summary>
-    private const string TunAdapterName = "BelneVik";
+    private const string TunAdapterName = SingBox.SingBoxConfigBuilder.TunInterfaceName;
 
     public sealed record Result(bool EgressOk, string Summary);
 
